@@ -488,6 +488,8 @@ namespace Codes
             [FieldOffset(0)]
             public int IntValue;
             [FieldOffset(0)]
+            public int Fd;
+            [FieldOffset(0)]
             public uint UIntValue;
             [FieldOffset(0)]
             public ulong ULongValue;
@@ -503,12 +505,37 @@ namespace Codes
         /// <summary>
         /// int epoll_ctl(int epfd, int op, int fd, struct epoll_event *event);
         /// </summary>
-        public static int EpollControl(int epfd, EpollOp action, int socket, EpollEvent* ev) => _libc__epoll_ctl(epfd, action, socket, ev);
+        public static int EpollControl(int epfd, EpollOp action, int socket, EpollEvent* ev)
+        {
+            if (PackedEpollEvent || ev == null)
+            {
+                return _libc__epoll_ctl(epfd, action, socket, ev);
+            }
+            AlignedEpollEvent aligned = new AlignedEpollEvent { Events = ev->Events, Data = ev->Data };
+            return _libc__epoll_ctl(epfd, action, socket, (EpollEvent*)&aligned);
+        }
 
         /// <summary>
         /// int epoll_wait(int epfd, struct epoll_event *events, int maxevents, int timeout);
         /// </summary>
-        public static int EpollWait(int epfd, EpollEvent* events, int maxevents, int timeout) => _libc__epoll_wait(epfd, events, maxevents, timeout);
+        public static int EpollWait(int epfd, EpollEvent* events, int maxevents, int timeout)
+        {
+            if (PackedEpollEvent)
+            {
+                return _libc__epoll_wait(epfd, events, maxevents, timeout);
+            }
+            // The caller's array of packed entries takes three quarters as many aligned ones. They
+            // are moved down into the packed form in order; each write ends before the next read.
+            AlignedEpollEvent* aligned = (AlignedEpollEvent*)events;
+            int count = _libc__epoll_wait(epfd, events, maxevents * sizeof(EpollEvent) / sizeof(AlignedEpollEvent), timeout);
+            for (int i = 0; i < count; i++)
+            {
+                AlignedEpollEvent item = aligned[i];
+                events[i].Events = item.Events;
+                events[i].Data = item.Data;
+            }
+            return count;
+        }
         #endregion
 
         public static ResultCode GetLastError() => (ResultCode)Marshal.GetLastWin32Error();
@@ -642,8 +669,10 @@ namespace Codes
         }
 
         /// <summary>
-        /// Data starts at offset 4, right after the 4-byte Events, with no alignment gap.
-        /// epoll_wait fills arrays of this struct, so these offsets must not change.
+        /// Data starts at offset 4, right after the 4-byte Events, with no alignment gap: struct
+        /// epoll_event as x86 and x86-64 pack it, which epoll_wait fills there directly. Other
+        /// architectures align the data to 8 bytes (AlignedEpollEvent), and EpollControl and
+        /// EpollWait convert between the two.
         /// </summary>
         [StructLayout(LayoutKind.Explicit)]
         internal struct EpollEvent
@@ -653,6 +682,21 @@ namespace Codes
             [FieldOffset(4)]
             public EpollData Data;
         }
+
+        /// <summary>
+        /// struct epoll_event where it is not packed, as on aarch64: 16 bytes, data at offset 8.
+        /// </summary>
+        [StructLayout(LayoutKind.Explicit, Size = 16)]
+        internal struct AlignedEpollEvent
+        {
+            [FieldOffset(0)]
+            public EpollEvents Events;
+            [FieldOffset(8)]
+            public EpollData Data;
+        }
+
+        static readonly bool PackedEpollEvent = RuntimeInformation.ProcessArchitecture == Architecture.X64
+            || RuntimeInformation.ProcessArchitecture == Architecture.X86;
 
         /// <summary>
         /// OneShot and EdgeTriggered are bits 30 and 31. The enum is uint so the top bit fits
@@ -682,7 +726,8 @@ namespace Codes
 
         /// <summary>
         /// Cdecl is used for libc entry points. SuppressUnmanagedCodeSecurity skips the per-call
-        /// security stack walk.
+        /// security stack walk. GetLastError reads the errno that the runtime saves only for
+        /// delegates with SetLastError = true, so each call whose errno is read has it.
         /// </summary>
         [UnmanagedFunctionPointer(CallingConvention.Cdecl, SetLastError = false)]
         [SuppressUnmanagedCodeSecurity]
@@ -700,7 +745,7 @@ namespace Codes
         [SuppressUnmanagedCodeSecurity]
         private delegate int BindBytesFn(int socket, byte[] addr, uint addrlen);
 
-        [UnmanagedFunctionPointer(CallingConvention.Cdecl, SetLastError = false)]
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl, SetLastError = true)]
         [SuppressUnmanagedCodeSecurity]
         private delegate int BindSockAddrFn(int socket, PlatformInfo.SockAddrIn* addr, uint addrlen);
 
@@ -712,7 +757,7 @@ namespace Codes
         [SuppressUnmanagedCodeSecurity]
         private delegate int AcceptFn(int socket, void* addr, int* addrlen);
 
-        [UnmanagedFunctionPointer(CallingConvention.Cdecl, SetLastError = false)]
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl, SetLastError = true)]
         [SuppressUnmanagedCodeSecurity]
         private delegate int AcceptSockAddrFn(int socket, PlatformInfo.SockAddrIn* addr, int* addrlen);
 
@@ -732,21 +777,22 @@ namespace Codes
         [SuppressUnmanagedCodeSecurity]
         private delegate int GetSockNameFn(int socket, PlatformInfo.SockAddrIn* addr, int* addrlen);
 
-        [UnmanagedFunctionPointer(CallingConvention.Cdecl, SetLastError = false)]
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl, SetLastError = true)]
         [SuppressUnmanagedCodeSecurity]
         private delegate int RecvPtrFn(int socket, byte* buffer, nint length, int flags);
 
-        [UnmanagedFunctionPointer(CallingConvention.Cdecl, SetLastError = false)]
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl, SetLastError = true)]
         [SuppressUnmanagedCodeSecurity]
         private delegate int SendPtrFn(int socket, byte* buffer, nint length, int flags);
 
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl, SetLastError = true)]
         internal delegate int SendFileFn(int outFd, int inFd, ref long offset, nint count);
 
         [UnmanagedFunctionPointer(CallingConvention.Cdecl, SetLastError = false)]
         [SuppressUnmanagedCodeSecurity]
         private delegate int ShutdownFn(int socket, int how);
 
-        [UnmanagedFunctionPointer(CallingConvention.Cdecl, SetLastError = false)]
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl, SetLastError = true)]
         [SuppressUnmanagedCodeSecurity]
         private delegate int CloseFn(int fd);
 
@@ -754,7 +800,7 @@ namespace Codes
         [SuppressUnmanagedCodeSecurity]
         internal delegate int IoCtlFn(int fd, int request, void* argument);
 
-        [UnmanagedFunctionPointer(CallingConvention.Cdecl, SetLastError = false)]
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl, SetLastError = true)]
         [SuppressUnmanagedCodeSecurity]
         private delegate int FcntlFn(int fd, int command, long argument);
 
@@ -826,11 +872,11 @@ namespace Codes
         [SuppressUnmanagedCodeSecurity]
         private delegate int EpollCreateFn(int size);
 
-        [UnmanagedFunctionPointer(CallingConvention.Cdecl, SetLastError = false)]
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl, SetLastError = true)]
         [SuppressUnmanagedCodeSecurity]
         private delegate int EpollCtlFn(int epfd, EpollOp action, int socket, EpollEvent* ev);
 
-        [UnmanagedFunctionPointer(CallingConvention.Cdecl, SetLastError = false)]
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl, SetLastError = true)]
         [SuppressUnmanagedCodeSecurity]
         internal delegate int EpollWaitFn(int epfd, EpollEvent* events, int maxEvents, int timeout);
 

@@ -45,6 +45,23 @@ namespace Connections
             }
         }
 
+        /// <summary>
+        /// handle is the connection's NativeIo.OverlappedEx. Address, Port, Host and Timeout are
+        /// filled as Transport.ConnectionBase(int) fills them: Timeout holds the local port.
+        /// </summary>
+        protected unsafe ConnectionBase(IntPtr handle)
+        {
+            fd = handle;
+            IntPtr socket = ((global::NativePlatform.NativeIo.OverlappedEx*)handle)->Socket;
+            var local = global::NativePlatform.WinSock.GetLocalAddress(socket);
+            Host = local.Address.ToString();
+            Timeout = local.Port;
+            var remote = global::NativePlatform.WinSock.GetPeerAddress(socket);
+            Address = remote.Address.ToString();
+            Port = remote.Port;
+            IsOpen = true;
+        }
+
         public bool IsOpen { get => connected; private set => connected = value; }
 
         public string Address { get => address; private set => address = value; }
@@ -59,7 +76,7 @@ namespace Connections
         {
             EnsureConnected();
             var tcs = new TaskCompletionSource<int>();
-            IocpEngine.A(fd, data, offset, count, tcs);
+            IocpEngine.ReadSocket(fd, data, offset, count, tcs);
             var readLength = await tcs.Task;
             // Zero or negative marks the connection closed. Callers then get -1, never 0.
             if (readLength <= 0)
@@ -77,7 +94,7 @@ namespace Connections
         {
             EnsureConnected();
             var tcs = new TaskCompletionSource<int>();
-            IocpEngine.a(fd, data, offset, count, tcs);
+            IocpEngine.WriteSocket(fd, data, offset, count, tcs);
 
             if (await tcs.Task <= 0)
             {
@@ -93,9 +110,9 @@ namespace Connections
             int localCount)
         {
             EnsureConnected();
-            var file = global::NativePlatform.v.A(local, global::NativePlatform.v.y.A, global::NativePlatform.v.Z.A | global::NativePlatform.v.Z.a,
+            var file = global::NativePlatform.WindowsNative.CreateFile(local, global::NativePlatform.WindowsNative.FileAccessRights.GenericRead, System.IO.FileShare.Read | System.IO.FileShare.Write,
                 IntPtr.Zero,
-                global::NativePlatform.v.z.b, 0, IntPtr.Zero);
+                global::NativePlatform.WindowsNative.CreationDisposition.OpenExisting, 0, IntPtr.Zero);
             // Both zero and -1 count as a failed open. The exception carries the last Win32 error.
             if (file == IntPtr.Zero || file == new IntPtr(-1))
                 throw new Exception($"Open file error. Errno:{Marshal.GetLastWin32Error()}");
@@ -104,7 +121,7 @@ namespace Connections
             IocpEngine.PostSend(fd, data, offset, (uint) count, file, localOffset, (uint) localCount, tcs);
             var readLength = await tcs.Task;
             // The file is closed as soon as the transfer completes, before the result is checked.
-            global::NativePlatform.v.A(file);
+            global::NativePlatform.WindowsNative.CloseHandle(file);
 
             if (readLength <= 0)
             {

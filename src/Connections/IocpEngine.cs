@@ -313,6 +313,129 @@ namespace Connections {
                 }
             }
         }
+        /// <summary>
+        /// One WSARecv. Every read rents its own structure from ConnectionPool, because
+        /// OnReceiveCompleted and OnIoFailed give it back; context is the connection's own.
+        /// </summary>
+        internal static unsafe void ReadSocket(System.IntPtr context, byte[] buffer, int offset, int count,
+            System.Threading.Tasks.TaskCompletionSource<int> completion) {
+            NativeIo.OverlappedEx* connection = (NativeIo.OverlappedEx*)context;
+            NativeIo.OverlappedEx* overlapped = ConnectionPool.RentHandle();
+            (*overlapped).Socket = (*connection).Socket;
+            (*overlapped).Listener = (*connection).Listener;
+            (*overlapped).Operation = NativeIo.Operation.Receive;
+            PendingOperation operation = new PendingOperation {
+                Handle = System.Runtime.InteropServices.GCHandle.Alloc(buffer, System.Runtime.InteropServices.GCHandleType.Pinned),
+                completion = completion
+            };
+            (*overlapped).OperationId = ConnectionRegistry.Register(operation);
+            if (0 != WinSock.Receive((*overlapped).Socket, operation.Handle.AddrOfPinnedObject() + offset, count, (System.IntPtr)overlapped)) {
+                WinSock.WsaError error = (WinSock.WsaError)WinSock.GetLastError();
+                if (WinSock.WsaError.IoPending == error || 0 == (int)error) {
+                    return;
+                }
+                ConnectionRegistry.Release((*overlapped).OperationId);
+                operation.Handle.Free();
+                ConnectionPool.ReturnHandle(overlapped);
+                completion.SetResult(-1);
+            }
+        }
+
+        /// <summary>
+        /// One WSASend on the connection's own structure, which OnSendCompleted keeps.
+        /// </summary>
+        internal static unsafe void WriteSocket(System.IntPtr context, byte[] buffer, int offset, int count,
+            System.Threading.Tasks.TaskCompletionSource<int> completion) {
+            NativeIo.OverlappedEx* overlapped = (NativeIo.OverlappedEx*)context;
+            PendingOperation operation = new PendingOperation {
+                Handle = System.Runtime.InteropServices.GCHandle.Alloc(buffer, System.Runtime.InteropServices.GCHandleType.Pinned),
+                completion = completion
+            };
+            (*overlapped).Overlapped = default(NativeIo.Overlapped);
+            (*overlapped).Operation = NativeIo.Operation.Send;
+            (*overlapped).OperationId = ConnectionRegistry.Register(operation);
+            if (0 != WinSock.Send((*overlapped).Socket, operation.Handle.AddrOfPinnedObject() + offset, count, context)) {
+                WinSock.WsaError error = (WinSock.WsaError)WinSock.GetLastError();
+                if (WinSock.WsaError.IoPending == error || 0 == (int)error) {
+                    return;
+                }
+                // ReleaseConnection takes the operation back from the registry and frees the pin.
+                ReleaseConnection(context);
+                completion.SetResult(-1);
+            }
+        }
+
+        /// <summary>
+        /// Posts count AcceptEx calls on the listener, each on a new overlapped socket bound to
+        /// the completion callback.
+        /// </summary>
+        static unsafe void PostAccept(NativeIo.ListenerState* listener, int count) {
+            for (int i = 0; i < count; i++) {
+                System.IntPtr socket = WinSock.CreateSocket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.IP, System.IntPtr.Zero, 0u, 1u);
+                if (socket == new System.IntPtr(-1)) {
+                    System.Console.WriteLine("*** IOCP: 创建接受连接的Socket失败, WSA error: {0}", WinSock.GetLastError());
+                    return;
+                }
+                NativeIo.BindCompletionCallback(socket, completionCallback, System.UIntPtr.Zero);
+                NativeIo.OverlappedEx* overlapped = ConnectionPool.RentHandle();
+                (*overlapped).Socket = socket;
+                (*overlapped).Listener = listener;
+                AcceptClient((System.IntPtr)overlapped);
+            }
+        }
+
+        /// <summary>
+        /// Hands the structure's socket, new or left for reuse by DisconnectEx, to AcceptEx on its
+        /// listener. The call counts in AcceptCount until ContinueAccept takes it.
+        /// </summary>
+        static unsafe void AcceptClient(System.IntPtr context) {
+            NativeIo.OverlappedEx* overlapped = (NativeIo.OverlappedEx*)context;
+            NativeIo.ListenerState* listener = (*overlapped).Listener;
+            if (isShuttingDown || System.IntPtr.Zero == (*listener).Socket) {
+                ReleaseConnection(context);
+                return;
+            }
+            (*overlapped).Overlapped = default(NativeIo.Overlapped);
+            (*overlapped).Operation = NativeIo.Operation.Accept;
+            (*overlapped).OperationId = -1;
+            System.Threading.Interlocked.Increment(ref (*listener).AcceptCount);
+            if (!WinSock.Accept((*listener).Socket, (*overlapped).Socket, (*overlapped).Addresses, NativeIo.OverlappedEx.AddressLength, context)) {
+                WinSock.WsaError error = (WinSock.WsaError)System.Runtime.InteropServices.Marshal.GetLastWin32Error();
+                if (WinSock.WsaError.IoPending != error && 0 != (int)error) {
+                    System.Threading.Interlocked.Decrement(ref (*listener).AcceptCount);
+                    ReleaseConnection(context);
+                }
+            }
+        }
+
+        /// <summary>
+        /// A finished accept: the socket takes the listener's context, a new AcceptEx takes the
+        /// place of this one, and the connection (for a secure listener after its handshake) goes
+        /// to the listener's callback.
+        /// </summary>
+        static unsafe void ContinueAccept(NativeIo.OverlappedEx* overlapped) {
+            NativeIo.ListenerState* listener = (*overlapped).Listener;
+            System.Threading.Interlocked.Decrement(ref (*listener).AcceptCount);
+            System.IntPtr listenSocket = (*listener).Socket;
+            WinSock.SetSocketOption((*overlapped).Socket, SocketOptionLevel.Socket, SocketOptionName.UpdateAcceptContext, &listenSocket, System.IntPtr.Size);
+            if (!isShuttingDown) {
+                PostAccept(listener, 1);
+            }
+            Action<ITransport> callback = callbacks[(*listener).CallbackIndex];
+            System.IntPtr context = (System.IntPtr)overlapped;
+            if (!(*listener).Secure) {
+                callback(new StreamConnection(context));
+                return;
+            }
+            HandshakeAsync(context).ContinueWith(task => {
+                if (task.IsFaulted) {
+                    PostReceive(context);
+                } else if (null != task.Result) {
+                    callback(new SecureSocketStream(context, task.Result));
+                }
+            });
+        }
+
         static unsafe void OnIoCompleted(int errorCode, int bytes, System.IntPtr context) {
             if (context == System.IntPtr.Zero) { return; }
             // Failed completions go to OnIoFailed before Operation is read, so each handler below
@@ -511,10 +634,43 @@ namespace Connections {
         /// </summary>
         ~SecureSocketStream() { Disconnect(); }
 
-        public override bool Enabled() { return true; }
+        public override bool Enabled { get { return true; } }
+
+        /// <summary>
+        /// Plaintext the TLS library already holds comes first; otherwise ciphertext from the
+        /// socket goes into the read BIO, and any output the TLS library produces meanwhile is
+        /// flushed as WriteAsync flushes it. -1 once the peer has gone.
+        /// </summary>
+        public async override System.Threading.Tasks.Task<int> ReadAsync(byte[] buffer, int offset, int count) {
+            NativeSlot current = slot;
+            if (!IsOpen || null == current)
+                return -1;
+            while (true) {
+                int read = SslRead(current.Buffer, buffer, offset, count);
+                if (read > 0)
+                    return read;
+                OpenSslNative.SslErrorCode error = OpenSslNative.GetSslError(current.Buffer, read);
+                if (OpenSslNative.SslErrorCode.WantRead != error && OpenSslNative.SslErrorCode.WantWrite != error)
+                    return -1;
+                if (!await WriteAsync(buffer, offset, 0))
+                    return -1;
+                byte[] data = BufferPool.Rent();
+                int received = await ReadChunkAsync(data, 0, data.Length);
+                int written = received > 0 ? OpenSslNative.WriteBytes(current.Context, data, received) : -1;
+                BufferPool.Return(data);
+                if (written <= 0)
+                    return -1;
+            }
+        }
+
+        private static unsafe int SslRead(System.IntPtr ssl, byte[] buffer, int offset, int count) {
+            fixed (byte* p = buffer) {
+                return OpenSslNative.ReadRaw(ssl, (System.IntPtr)(p + offset), count);
+            }
+        }
 
         public async override System.Threading.Tasks.Task<bool> WriteAsync(byte[] buffer, int offset, int count) {
-            if (!IsOpen())
+            if (!IsOpen)
                 return false;
             while (true) {
                 // 将（剩余的）加密后的数据发送给远端/应用层
@@ -552,7 +708,7 @@ namespace Connections {
         }
 
         public async override System.Threading.Tasks.Task<bool> SendToAsync(byte[] buffer, int offset, int count, string path, int position, int length) {
-            if (!IsOpen())
+            if (!IsOpen)
                 return false;
             if (null != buffer) {
                 bool written = await WriteAsync(buffer, offset, count);

@@ -87,7 +87,8 @@ namespace Connections {
             }
 
             public static Assembly LoadFromFile(string path) {
-                return AppDomain.CurrentDomain.Load(AssemblyName.GetAssemblyName(path));
+                // Loads the file itself; loading by name would raise AssemblyResolve again.
+                return Assembly.LoadFrom(path);
             }
 
             public static void LoadEmbeddedAssemblies(Assembly assembly) {

@@ -8,7 +8,10 @@ namespace NativePlatform
     /// </summary>
     internal static class LibDl
     {
-        const string id = "libdl";
+        /// <summary>
+        /// The versioned name: glibc 2.34 and later ship libdl.so.2 without the "libdl.so" link.
+        /// </summary>
+        const string id = "libdl.so.2";
         /// <summary>
         /// RTLD_NOW resolves all of the library's symbols when it is opened, so a broken dependency
         /// fails at load time rather than on a later call.

@@ -223,6 +223,8 @@ namespace TinyFox
             message.AppendFormat("StackTrace is:{1}{0}{1}", error.StackTrace, newLine);
             message.AppendFormat("IsTerminating: {0}" + newLine, args.IsTerminating);
             message.AppendFormat(newLine);
+
+            Console.WriteLine(message.ToString());
         }
 
         private static void OnUnobservedTaskException(object sender, UnobservedTaskExceptionEventArgs args)

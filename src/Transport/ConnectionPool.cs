@@ -7,18 +7,18 @@ namespace Transport
 {
 	internal static class ConnectionPool
 	{
-		public unsafe static WindowsNative.NativeHandle* RentHandle()
+		public unsafe static NativeIo.OverlappedEx* RentHandle()
 		{
 			if (handles.TryPop(out var result))
 			{
-				return (WindowsNative.NativeHandle*)(void*)result;
+				return (NativeIo.OverlappedEx*)(void*)result;
 			}
 			IntPtr intPtr = Marshal.AllocHGlobal(WindowsNative.GetHandleSize());
 			WindowsNative.ClearHandle(intPtr, WindowsNative.GetHandleSize());
-			return (WindowsNative.NativeHandle*)(void*)intPtr;
+			return (NativeIo.OverlappedEx*)(void*)intPtr;
 		}
 
-		public unsafe static void ReturnHandle(WindowsNative.NativeHandle* handle)
+		public unsafe static void ReturnHandle(NativeIo.OverlappedEx* handle)
 		{
 			WindowsNative.ClearHandle((IntPtr)handle, WindowsNative.GetHandleSize());
 			handles.Push((IntPtr)handle);

@@ -58,10 +58,42 @@ namespace Transport
             operation.Start();
         }
 
+        /// <summary>
+        /// Sends count bytes of buffer, then fileCount bytes of the file from fileOffset with
+        /// sendfile. Completes with count + fileCount once every byte has gone, with 0 when a wait
+        /// timed out and -1 on failure.
+        /// </summary>
         internal static void StartFileTransfer(int sfd, byte[] buffer, int offset, int count, int file, int fileOffset,
             int fileCount, TaskCompletionSource<int> tcs)
         {
-            throw new NotSupportedException();
+            var operation = new FileTransferOperation
+            {
+                Handle = sfd,
+                Completion = tcs,
+                File = file,
+                FileOffset = fileOffset,
+                Remaining = fileCount,
+                Total = count + fileCount
+            };
+            if (buffer == null || count <= 0)
+            {
+                operation.Total = fileCount;
+                operation.Start();
+                return;
+            }
+            var header = new TaskCompletionSource<int>();
+            StartSend(sfd, buffer, offset, count, header);
+            header.Task.ContinueWith(task =>
+            {
+                if (task.Result > 0)
+                {
+                    operation.Start();
+                }
+                else
+                {
+                    tcs.SetResult(task.Result);
+                }
+            }, TaskContinuationOptions.ExecuteSynchronously);
         }
 
         internal static void ReleaseHandle(int sfd)
@@ -126,6 +158,74 @@ namespace Transport
                 // status None.
                 if (readLength == 0) readLength = -1;
                 Completion.SetResult(readLength);
+            }
+        }
+
+        /// <summary>
+        /// The file part of one transfer. Like SendOperation, it waits for the socket to take
+        /// more after every partial or refused sendfile.
+        /// </summary>
+        private sealed class FileTransferOperation
+        {
+            public int Handle;
+            public TaskCompletionSource<int> Completion;
+            public int File;
+            public long FileOffset;
+            public int Remaining;
+            public int Total;
+
+            internal void Start()
+            {
+                if (Remaining <= 0)
+                {
+                    Completion.SetResult(Total);
+                    return;
+                }
+                var ok = EpollLoop.SubmitIo(Handle, EpollLoop.IoResult.Writable, OnStatusChanged, null);
+                if (!ok)
+                {
+                    Completion.SetResult(-1);
+                }
+            }
+
+            internal void OnStatusChanged(EpollLoop.IoResult status, object state)
+            {
+                if (status == EpollLoop.IoResult.None)
+                {
+                    Completion.SetResult(0);
+                    return;
+                }
+
+                if (status != EpollLoop.IoResult.Writable)
+                {
+                    Completion.SetResult(-1);
+                    return;
+                }
+
+                var bytesSent = LibcApi._libc__sendfile(Handle, File, ref FileOffset, Remaining);
+                if (bytesSent == -1)
+                {
+                    var errno = LibcApi.GetLastError();
+                    if (errno == ResultCode.Code4
+                        || errno == ResultCode.Code11
+                    )
+                    {
+                        Start();
+                        return;
+                    }
+
+                    Completion.SetResult(-1);
+                }
+                else if (bytesSent == 0)
+                {
+                    // The file ended before fileCount bytes: the transfer falls short.
+                    Completion.SetResult(Total - Remaining);
+                }
+                else
+                {
+                    Remaining -= bytesSent;
+                    Start();
+                }
             }
         }
 

@@ -38,47 +38,47 @@ namespace App.Ssl.Interop
 		[MarshalAs(UnmanagedType.FunctionPtr)]
 		private static HostnameCallback hostnameCallback;
 
-		private static SetCipherListFn setCipherListFn;
+		private static SetCipherListFn _m__SSL_CTX_set_cipher_list;
 
 		private static SetSessionFn setSessionFn;
 
-		private static RsaKeyFactoryFn rsaKeyFactoryFn;
+		private static RsaKeyFactoryFn _m__RSA_generate_key;
 
-		private static InitFn initFn;
+		private static InitFn _m__SSL_library_init;
 
-		private static LoadErrorStringsFn loadErrorStringsFn;
+		private static LoadErrorStringsFn _m__SSL_load_error_strings;
 
-		private static Tls10MethodFn tls10MethodFn;
+		private static Tls10MethodFn _m__TLSv1_method;
 
-		private static Tls11MethodFn tls11MethodFn;
+		private static Tls11MethodFn _m__TLSv1_1_method;
 
-		private static Tls12MethodFn tls12MethodFn;
+		private static Tls12MethodFn _m__TLSv1_2_method;
 
-		private static Sslv3MethodFn sslv3MethodFn;
+		private static Sslv3MethodFn _m__SSLv3_method;
 
-		private static TlsAnyMethodFn tlsAnyMethodFn;
+		private static TlsAnyMethodFn _m__TLS_method;
 
-		private static NewContextFn newContextFn;
+		private static NewContextFn _m__SSL_CTX_new;
 
-		private static FreeContextFn freeContextFn;
+		private static FreeContextFn _m__SSL_CTX_free;
 
-		private static UseCertificateFn useCertificateFn;
+		private static UseCertificateFn _m__SSL_CTX_use_certificate_file;
 
-		private static UsePrivateKeyFn usePrivateKeyFn;
+		private static UsePrivateKeyFn _m__SSL_CTX_use_PrivateKey_file;
 
-		private static LoadVerifyLocationsFn loadVerifyLocationsFn;
+		private static LoadVerifyLocationsFn _m__SSL_CTX_load_verify_locations;
 
-		private static SetVerifyModeFn setVerifyModeFn;
+		private static SetVerifyModeFn _m__SSL_CTX_set_verify_depth;
 
 		[MarshalAs(UnmanagedType.FunctionPtr)]
 		private static SetVerifyCallbackFn setVerifyCallbackFn;
 
-		private static CheckPrivateKeyFn checkPrivateKeyFn;
+		private static CheckPrivateKeyFn _m__SSL_CTX_check_private_key;
 
-		private static SetTmpDhFn setTmpDhFn;
+		private static SetTmpDhFn _m__SSL_CTX_set_session_id_context;
 
 		[MarshalAs(UnmanagedType.FunctionPtr)]
-		private static GetNextProtoFn getNextProtoFn;
+		private static GetNextProtoFn _m__SSL_new;
 
 		private static SetOptionsFn setOptionsFn;
 
@@ -88,60 +88,60 @@ namespace App.Ssl.Interop
 
 		private static ContextCtrlFn contextCtrlFn;
 
-		private static ReadSslFn readSslFn;
+		private static ReadSslFn _m__SSL_shutdown;
 
-		private static DataCopyFn dataCopyFn;
+		private static DataCopyFn _m__SSL_free;
 
 		internal static Action<IntPtr> SessionReleaser;
 
-		private static ReadRawFn readRawFn;
+		private static ReadRawFn _m__SSL_read;
 
-		private static WriteRawFn writeRawFn;
+		private static WriteRawFn _m__SSL_write;
 
-		private static GetSslErrorFn getSslErrorFn;
+		private static GetSslErrorFn _m__SSL_get_error;
 
-		private static GetErrorCodeFn getErrorCodeFn;
+		private static GetErrorCodeFn _m__ERR_get_error;
 
-		private static ErrorStringFn errorStringFn;
+		private static ErrorStringFn _m__ERR_error_string_n;
 
 		private static FreeSslFn freeSslFn;
 
 		private static SslFreeFn sslFreeFn;
 
-		private static CryptoLockCountFn cryptoLockCountFn;
+		private static CryptoLockCountFn _m__CRYPTO_num_locks;
 
-		private static SetVerifyCallbackNativeFn setVerifyCallbackNativeFn;
+		private static SetVerifyCallbackNativeFn _m__SSL_CTX_callback_ctrl;
 
 		private static SetTlsExtCallbackFn setTlsExtCallbackFn;
 
-		private static SetHostnameFn setHostnameFn;
+		private static SetHostnameFn _m__SSL_set_SSL_CTX;
 
 		[MarshalAs(UnmanagedType.FunctionPtr)]
-		private static GetSslFn getSslFn;
+		private static GetSslFn _m__SSL_get_SSL_CTX;
 
-		private static ErrorStringPtrFn errorStringPtrFn;
+		private static ErrorStringPtrFn _m__SSL_get_servername;
 
 		private static CreateFn createFn;
 
 		private static GetIntFn getIntFn;
 
-		private static GetNextProtoFn nextProtoFn;
+		private static GetNextProtoFn _m__BIO_new;
 
-		private static NewMethodFn newMethodFn;
+		private static NewMethodFn _m__BIO_s_mem;
 
-		private static SetCtxOptionFn setCtxOptionFn;
+		private static SetCtxOptionFn _m__BIO_set_mem_eof_return;
 
 		private static SetCtxCtrlFn setCtxCtrlFn;
 
-		private static InitCryptoFn initCryptoFn;
+		private static InitCryptoFn _m__OpenSSL_add_all_algorithms;
 
-		private static InitSslFn initSslFn;
+		private static InitSslFn _m__OpenSSL_add_ssl_algorithms;
 
-		private static CleanupFn cleanupFn;
+		private static CleanupFn _m__ERR_clear_error;
 
-		private static SetBioFn setBioFn;
+		private static SetBioFn _m__SSL_set_accept_state;
 
-		private static SetBioPairFn setBioPairFn;
+		private static SetBioPairFn _m__SSL_set_bio;
 
 		private static GetSslHandleFn getSslHandleFn;
 
@@ -149,15 +149,15 @@ namespace App.Ssl.Interop
 
 		private static ReadSslNativeFn readSslNativeFn;
 
-		private static WriteSslNativeFn writeSslNativeFn;
+		private static WriteSslNativeFn _m__BIO_ctrl_pending;
 
 		[MarshalAs(UnmanagedType.FunctionPtr)]
-		private static ReadBytesFn readBytesFn;
+		private static ReadBytesFn _m__BIO_read;
 
-		private static WriteBytesFn writeBytesFn;
+		private static WriteBytesFn _m__BIO_write;
 
 		[MarshalAs(UnmanagedType.FunctionPtr)]
-		private static PendingFn pendingFn;
+		private static PendingFn _m__SSL_do_handshake;
 
 		[MarshalAs(UnmanagedType.FunctionPtr)]
 		private static ShutdownSslFn shutdownSslFn;
@@ -174,14 +174,14 @@ namespace App.Ssl.Interop
 			lockingCallback = new LockingCallback(OnLocking);
 			hostnameCallback = new HostnameCallback(OnServerName);
 			InitLibrary();
-			initFn();
-			loadErrorStringsFn();
-			initCryptoFn();
-			initSslFn();
-			cleanupFn();
-			rsaKey512 = rsaKeyFactoryFn(512, (IntPtr)RsaExponent, IntPtr.Zero, IntPtr.Zero);
-			rsaKey1024 = rsaKeyFactoryFn(1024, (IntPtr)RsaExponent, IntPtr.Zero, IntPtr.Zero);
-			rsaKey2048 = rsaKeyFactoryFn(2048, (IntPtr)RsaExponent, IntPtr.Zero, IntPtr.Zero);
+			_m__SSL_library_init();
+			_m__SSL_load_error_strings();
+			_m__OpenSSL_add_all_algorithms();
+			_m__OpenSSL_add_ssl_algorithms();
+			_m__ERR_clear_error();
+			rsaKey512 = _m__RSA_generate_key(512, (IntPtr)RsaExponent, IntPtr.Zero, IntPtr.Zero);
+			rsaKey1024 = _m__RSA_generate_key(1024, (IntPtr)RsaExponent, IntPtr.Zero, IntPtr.Zero);
+			rsaKey2048 = _m__RSA_generate_key(2048, (IntPtr)RsaExponent, IntPtr.Zero, IntPtr.Zero);
 			InitLocks();
 		}
 
@@ -222,7 +222,7 @@ namespace App.Ssl.Interop
 					}
 				}
 			}
-			SessionReleaser = new Action<IntPtr>(dataCopyFn.Invoke);
+			SessionReleaser = new Action<IntPtr>(_m__SSL_free.Invoke);
 		}
 
 		internal unsafe static IntPtr CreateServerContext(string certificateFile, string privateKeyFile, string protocol, string[] hostNames, string ciphers = null)
@@ -244,7 +244,7 @@ namespace App.Ssl.Interop
 			{
 			case "ssl3":
 			case "sslv3":
-				context = newContextFn(sslv3MethodFn());
+				context = _m__SSL_CTX_new(_m__SSLv3_method());
 				break;
 			case "tls1":
 			case "tls1.0":
@@ -252,50 +252,50 @@ namespace App.Ssl.Interop
 			case "tlsv1":
 			case "tlsv1.0":
 			case "tlsv1_0":
-				context = newContextFn(tls10MethodFn());
+				context = _m__SSL_CTX_new(_m__TLSv1_method());
 				break;
 			case "tls1.1":
 			case "tls1_1":
 			case "tlsv1_1":
 			case "tlsv1.1":
-				context = newContextFn(tls11MethodFn());
+				context = _m__SSL_CTX_new(_m__TLSv1_1_method());
 				break;
 			case "tls1.2":
 			case "tls1_2":
 			case "tlsv1_2":
 			case "tlsv1.2":
-				context = newContextFn(tls12MethodFn());
+				context = _m__SSL_CTX_new(_m__TLSv1_2_method());
 				break;
 			default:
-				context = newContextFn(tlsAnyMethodFn());
+				context = _m__SSL_CTX_new(_m__TLS_method());
 				break;
 			}
 			if (context == IntPtr.Zero)
 			{
 				throw new Exception("Create ssl ctx failure. error:" + GetErrorString(GetErrorCode()));
 			}
-			if (!string.IsNullOrEmpty(ciphers) && setCipherListFn(context, ciphers) != 1)
+			if (!string.IsNullOrEmpty(ciphers) && _m__SSL_CTX_set_cipher_list(context, ciphers) != 1)
 			{
 				string text = GetErrorString(GetErrorCode());
-				freeContextFn(context);
+				_m__SSL_CTX_free(context);
 				context = IntPtr.Zero;
 				throw new Exception("*** Set Ssl Ciphers Failed:" + text);
 			}
-			loadVerifyLocationsFn(context, certificateFile, null);
-			setVerifyModeFn(context, 10);
+			_m__SSL_CTX_load_verify_locations(context, certificateFile, null);
+			_m__SSL_CTX_set_verify_depth(context, 10);
 			IntPtr sessionIdBuffer = Marshal.AllocHGlobal(100);
 			byte[] bytes = Encoding.ASCII.GetBytes("1111abedef");
 			Marshal.Copy(bytes, 0, sessionIdBuffer, bytes.Length);
-			setTmpDhFn(context, (char*)sessionIdBuffer.ToPointer(), 100);
-			if (useCertificateFn(context, certificateFile, SslVerifyMode.VerifyNone) != 1)
+			_m__SSL_CTX_set_session_id_context(context, (char*)sessionIdBuffer.ToPointer(), 100);
+			if (_m__SSL_CTX_use_certificate_file(context, certificateFile, SslVerifyMode.VerifyNone) != 1)
 			{
 				throw new Exception("Use certificate failure.");
 			}
-			if (usePrivateKeyFn(context, privateKeyFile, SslVerifyMode.VerifyNone) != 1)
+			if (_m__SSL_CTX_use_PrivateKey_file(context, privateKeyFile, SslVerifyMode.VerifyNone) != 1)
 			{
 				throw new Exception("Use privateKey failure.");
 			}
-			if (checkPrivateKeyFn(context) != 1)
+			if (_m__SSL_CTX_check_private_key(context) != 1)
 			{
 				throw new Exception("Check private key failure.");
 			}
@@ -343,13 +343,13 @@ namespace App.Ssl.Interop
 				512 => rsaKey512, 
 				1024 => rsaKey1024, 
 				2048 => rsaKey2048, 
-				_ => rsaKeyFactoryFn(keyLength, (IntPtr)RsaExponent, IntPtr.Zero, IntPtr.Zero), 
+				_ => _m__RSA_generate_key(keyLength, (IntPtr)RsaExponent, IntPtr.Zero, IntPtr.Zero), 
 			};
 		}
 
 		private static void InitLocks()
 		{
-			int count = cryptoLockCountFn();
+			int count = _m__CRYPTO_num_locks();
 			if (count < 1)
 			{
 				return;
@@ -393,7 +393,7 @@ namespace App.Ssl.Interop
 			}
 			if (!(value == IntPtr.Zero))
 			{
-				setHostnameFn(ssl, value);
+				_m__SSL_set_SSL_CTX(ssl, value);
 			}
 		}
 
@@ -417,23 +417,23 @@ namespace App.Ssl.Interop
 			{
 				return HostnameMatchResult.Failed;
 			}
-			if (value != getSslFn(ssl))
+			if (value != _m__SSL_get_SSL_CTX(ssl))
 			{
-				setHostnameFn(ssl, value);
+				_m__SSL_set_SSL_CTX(ssl, value);
 			}
 			return HostnameMatchResult.None;
 		}
 
 		private unsafe static string GetServerName(IntPtr ssl)
 		{
-			return new string(errorStringPtrFn(ssl, 0));
+			return new string(_m__SSL_get_servername(ssl, 0));
 		}
 
 		internal static void FreeContext(IntPtr context)
 		{
 			if (!(context == IntPtr.Zero))
 			{
-				freeContextFn(context);
+				_m__SSL_CTX_free(context);
 			}
 		}
 
@@ -443,14 +443,14 @@ namespace App.Ssl.Interop
 			{
 				return IntPtr.Zero;
 			}
-			return getNextProtoFn(defaultContext);
+			return _m__SSL_new(defaultContext);
 		}
 
 		internal static void DisposeContext(IntPtr ssl)
 		{
 			if (!(ssl == IntPtr.Zero))
 			{
-				readSslFn(ssl);
+				_m__SSL_shutdown(ssl);
 				SessionReleaser(ssl);
 			}
 		}
@@ -460,7 +460,7 @@ namespace App.Ssl.Interop
 			byte[] array = new byte[1024];
 			fixed (byte* buffer = array)
 			{
-				errorStringFn(code, buffer, 1024);
+				_m__ERR_error_string_n(code, buffer, 1024);
 				return Marshal.PtrToStringAnsi((IntPtr)buffer);
 			}
 		}
@@ -484,27 +484,27 @@ namespace App.Ssl.Interop
 
 		internal static int ReadRaw(IntPtr ssl, IntPtr buffer, int count)
 		{
-			return readRawFn(ssl, buffer, count);
+			return _m__SSL_read(ssl, buffer, count);
 		}
 
 		internal static int WriteRaw(IntPtr ssl, IntPtr buffer, int count)
 		{
-			return writeRawFn(ssl, buffer, count);
+			return _m__SSL_write(ssl, buffer, count);
 		}
 
 		internal static SslErrorCode GetSslError(IntPtr ssl, int result)
 		{
-			return getSslErrorFn(ssl, result);
+			return _m__SSL_get_error(ssl, result);
 		}
 
 		internal static ulong GetErrorCode()
 		{
-			return getErrorCodeFn();
+			return _m__ERR_get_error();
 		}
 
 		private static int SetServerNameCallback(IntPtr context, HostnameCallback callback)
 		{
-			return setVerifyCallbackNativeFn(context, 53, Marshal.GetFunctionPointerForDelegate<HostnameCallback>(callback));
+			return _m__SSL_CTX_callback_ctrl(context, 53, Marshal.GetFunctionPointerForDelegate<HostnameCallback>(callback));
 		}
 
 		private int SetServerNameArg(IntPtr context, IntPtr arg)
@@ -519,27 +519,27 @@ namespace App.Ssl.Interop
 
 		internal static IntPtr GetSslHandle(IntPtr ssl)
 		{
-			return nextProtoFn(ssl);
+			return _m__BIO_new(ssl);
 		}
 
 		internal static IntPtr NewSslMethod()
 		{
-			return newMethodFn();
+			return _m__BIO_s_mem();
 		}
 
 		internal static int SetCtxOption(IntPtr ssl, int option)
 		{
-			return setCtxOptionFn(ssl, option);
+			return _m__BIO_set_mem_eof_return(ssl, option);
 		}
 
 		internal static void FreeSslHandle(IntPtr ssl)
 		{
-			setBioFn(ssl);
+			_m__SSL_set_accept_state(ssl);
 		}
 
 		internal static void SetBio(IntPtr ssl, IntPtr readBio, IntPtr writeBio)
 		{
-			setBioPairFn(ssl, readBio, writeBio);
+			_m__SSL_set_bio(ssl, readBio, writeBio);
 		}
 
 		internal static int ReadSsl(IntPtr ssl)
@@ -549,22 +549,22 @@ namespace App.Ssl.Interop
 
 		internal static int WriteSsl(IntPtr ssl)
 		{
-			return writeSslNativeFn(ssl);
+			return _m__BIO_ctrl_pending(ssl);
 		}
 
 		internal static int ReadBytes(IntPtr ssl, byte[] buffer, int count)
 		{
-			return readBytesFn(ssl, buffer, count);
+			return _m__BIO_read(ssl, buffer, count);
 		}
 
 		internal static int WriteBytes(IntPtr ssl, byte[] buffer, int count)
 		{
-			return writeBytesFn(ssl, buffer, count);
+			return _m__BIO_write(ssl, buffer, count);
 		}
 
 		internal static int PendingBytes(IntPtr ssl)
 		{
-			return pendingFn(ssl);
+			return _m__SSL_do_handshake(ssl);
 		}
 
 		internal static int ShutdownSsl(IntPtr ssl)
