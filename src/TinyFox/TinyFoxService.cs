@@ -217,8 +217,9 @@ namespace TinyFox
             StringBuilder message = new StringBuilder();
 
             message.AppendFormat("==================== TinyFox Error Message ========================={0}", newLine);
-            message.AppendFormat("Sender: {0}, Sender TypeName: {1}" + newLine, sender.ToString(), sender.GetType().Name);
-            message.AppendFormat("Exception Source: {0}, TargetSite Name: {1}" + newLine, error.Source, error.TargetSite.Name);
+            // The runtime raises the event with a null sender.
+            message.AppendFormat("Sender: {0}, Sender TypeName: {1}" + newLine, sender?.ToString(), sender?.GetType().Name);
+            message.AppendFormat("Exception Source: {0}, TargetSite Name: {1}" + newLine, error.Source, error.TargetSite?.Name);
             message.AppendFormat("Message is:{1}{0}{1}", error.Message, newLine);
             message.AppendFormat("StackTrace is:{1}{0}{1}", error.StackTrace, newLine);
             message.AppendFormat("IsTerminating: {0}" + newLine, args.IsTerminating);
