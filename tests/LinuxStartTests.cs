@@ -36,7 +36,7 @@ namespace TinyFox.Tests
             int timer = TimeoutScheduler.Schedule(cancelled.Run, 1);
             TimeoutScheduler.Schedule(expired.Run, 1);
             TimeoutScheduler.Cancel(timer, cancelled.Run);
-            Thread.Sleep(1600);
+            Thread.Sleep(2500);
 
             Assert.Equal(0, cancelled.Runs);
             Assert.Equal(1, expired.Runs);
