@@ -40,8 +40,6 @@ namespace Codes
 
 		public int Result { get; private set; }
 
-		public Exception Error { get; private set; }
-
 		public WaitHandle AsyncWaitHandle
 		{
 			get
@@ -67,12 +65,11 @@ namespace Codes
 			return this.aborted;
 		}
 
-		internal void Complete(int result, bool failed, bool aborted, Exception error, bool synchronously)
+		internal void Complete(int result, bool failed, bool aborted, bool synchronously)
 		{
 			this.Result = result;
 			this.failed = failed;
 			this.aborted = aborted;
-			this.Error = error;
 			this.CompletedSynchronously = synchronously;
 			lock (this)
 			{

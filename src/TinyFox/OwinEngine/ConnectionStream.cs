@@ -57,7 +57,7 @@ namespace TinyFox.OwinEngine
             this.connection.ReadAsync(buffer, offset, count).ContinueWith(task =>
             {
                 bool failed = task.Status != TaskStatus.RanToCompletion;
-                result.Complete(failed ? -1 : task.Result, failed, false, task.Exception, false);
+                result.Complete(failed ? -1 : task.Result, failed, false, false);
             });
             return result;
         }
@@ -74,13 +74,13 @@ namespace TinyFox.OwinEngine
             SocketAsyncResult result = new SocketAsyncResult(callback, state);
             if (!this.connection.Transport.IsOpen)
             {
-                result.Complete(-1, true, true, null, true);
+                result.Complete(-1, true, true, true);
                 return result;
             }
             this.connection.Transport.WriteAsync(buffer, offset, count).ContinueWith(task =>
             {
                 bool written = task.Status == TaskStatus.RanToCompletion && task.Result;
-                result.Complete(written ? count : -1, !written, false, task.Exception, false);
+                result.Complete(written ? count : -1, !written, false, false);
             });
             return result;
         }
