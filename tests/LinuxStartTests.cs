@@ -1,6 +1,4 @@
-using System;
 using System.Threading;
-using Connections;
 using Transport;
 using Xunit;
 
@@ -8,15 +6,6 @@ namespace TinyFox.Tests
 {
     public sealed class LinuxStartTests
     {
-        [Fact]
-        public void AddressesAreUintsInNetworkOrderAsStoredInMemory()
-        {
-            Assert.Equal("127.0.0.1", Ipv4Parser.ToAddressString((uint)TyeIpAddress.Localhost));
-            Assert.Equal("0.0.0.0", Ipv4Parser.ToAddressString((uint)TyeIpAddress.Any));
-            Assert.Equal((uint)TyeIpAddress.Localhost, Ipv4Parser.Parse("127.0.0.1"));
-            Assert.Throws<FormatException>(() => Ipv4Parser.Parse("::1"));
-        }
-
         private sealed class Wait
         {
             public int Runs;

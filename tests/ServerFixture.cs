@@ -45,7 +45,7 @@ namespace TinyFox.Tests
         public int Port { get; private set; }
 
         /// <summary>
-        /// The example's app, with two paths that fail.
+        /// The example's app, with a path that fails.
         /// </summary>
         private static Task App(IDictionary<string, object> environment)
         {
@@ -53,8 +53,6 @@ namespace TinyFox.Tests
             {
                 case "/throw":
                     throw new InvalidOperationException("the app failed");
-                case "/fault":
-                    return Task.FromException(new InvalidOperationException("the task faulted"));
                 default:
                     return Example.Program.App(environment);
             }

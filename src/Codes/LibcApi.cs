@@ -511,7 +511,7 @@ namespace Codes
             {
                 return _libc__epoll_ctl(epfd, action, socket, ev);
             }
-            AlignedEpollEvent aligned = new AlignedEpollEvent { Events = ev->Events, Data = ev->Data };
+            AlignedEpollEvent aligned = new AlignedEpollEvent { Events = (*ev).Events, Data = (*ev).Data };
             return _libc__epoll_ctl(epfd, action, socket, (EpollEvent*)&aligned);
         }
 
@@ -765,7 +765,7 @@ namespace Codes
         [SuppressUnmanagedCodeSecurity]
         private delegate int GetSockOptFn(int socket, int level, int name, void* value, int* optionLength);
 
-        [UnmanagedFunctionPointer(CallingConvention.Cdecl, SetLastError = false)]
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl, SetLastError = true)]
         [SuppressUnmanagedCodeSecurity]
         private delegate int SetSockOptFn(int socket, int level, int name, void* value, int optionLength);
 

@@ -52,7 +52,7 @@ namespace Connections
         protected unsafe ConnectionBase(IntPtr handle)
         {
             fd = handle;
-            IntPtr socket = ((global::NativePlatform.NativeIo.OverlappedEx*)handle)->Socket;
+            IntPtr socket = (*(global::NativePlatform.NativeIo.OverlappedEx*)handle).Socket;
             var local = global::NativePlatform.WinSock.GetLocalAddress(socket);
             Host = local.Address.ToString();
             Timeout = local.Port;

@@ -372,10 +372,6 @@ namespace Connections {
         static unsafe void PostAccept(NativeIo.ListenerState* listener, int count) {
             for (int i = 0; i < count; i++) {
                 System.IntPtr socket = WinSock.CreateSocket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.IP, System.IntPtr.Zero, 0u, 1u);
-                if (socket == new System.IntPtr(-1)) {
-                    System.Console.WriteLine("*** IOCP: 创建接受连接的Socket失败, WSA error: {0}", WinSock.GetLastError());
-                    return;
-                }
                 NativeIo.BindCompletionCallback(socket, completionCallback, System.UIntPtr.Zero);
                 NativeIo.OverlappedEx* overlapped = ConnectionPool.RentHandle();
                 (*overlapped).Socket = socket;

@@ -2,7 +2,6 @@ namespace Connections
 {
     using System;
     using System.Net;
-    using System.Net.Sockets;
 
     /// <summary>
     /// IPv4 addresses as uints in network byte order, as they lie in memory: 16777343 is
@@ -15,17 +14,9 @@ namespace Connections
             return new IPAddress(BitConverter.GetBytes(address)).ToString();
         }
 
-        /// <summary>
-        /// Throws FormatException for text that is not an IPv4 address.
-        /// </summary>
         public static uint Parse(string address)
         {
-            IPAddress parsed = IPAddress.Parse(address);
-            if (parsed.AddressFamily != AddressFamily.InterNetwork)
-            {
-                throw new FormatException("Not an IPv4 address: " + address);
-            }
-            return BitConverter.ToUInt32(parsed.GetAddressBytes(), 0);
+            return BitConverter.ToUInt32(IPAddress.Parse(address).GetAddressBytes(), 0);
         }
 
         public static ushort HostToNetworkOrder(ushort value)

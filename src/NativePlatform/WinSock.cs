@@ -27,8 +27,6 @@ namespace NativePlatform
 
         internal enum ShutdownHow : int
         {
-            Receive = 0,
-            Send = 1,
             Both = 2,
         }
 

@@ -53,16 +53,11 @@ namespace NativePlatform
         internal enum FileAccessRights : uint
         {
             GenericRead = 0x80000000u,
-            GenericWrite = 0x40000000u,
         }
 
         internal enum CreationDisposition : uint
         {
-            CreateNew = 1,
-            CreateAlways = 2,
             OpenExisting = 3,
-            OpenAlways = 4,
-            TruncateExisting = 5,
         }
     }
 }

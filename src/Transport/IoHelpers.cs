@@ -75,12 +75,6 @@ namespace Transport
                 Remaining = fileCount,
                 Total = count + fileCount
             };
-            if (buffer == null || count <= 0)
-            {
-                operation.Total = fileCount;
-                operation.Start();
-                return;
-            }
             var header = new TaskCompletionSource<int>();
             StartSend(sfd, buffer, offset, count, header);
             header.Task.ContinueWith(task =>

@@ -23,7 +23,6 @@ namespace TinyFox.OwinEngine
         public override bool CanRead { get { return true; } }
         public override bool CanSeek { get { return false; } }
         public override bool CanWrite { get { return true; } }
-        public override bool CanTimeout { get { return true; } }
 
         /// <summary>
         /// Kept for callers; the transport's own wait bounds each read.
@@ -72,11 +71,6 @@ namespace TinyFox.OwinEngine
         public override IAsyncResult BeginWrite(byte[] buffer, int offset, int count, AsyncCallback callback, object state)
         {
             SocketAsyncResult result = new SocketAsyncResult(callback, state);
-            if (!this.connection.Transport.IsOpen)
-            {
-                result.Complete(-1, true, true, true);
-                return result;
-            }
             this.connection.Transport.WriteAsync(buffer, offset, count).ContinueWith(task =>
             {
                 bool written = task.Status == TaskStatus.RanToCompletion && task.Result;

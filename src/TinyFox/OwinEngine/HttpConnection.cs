@@ -16,8 +16,6 @@ namespace TinyFox.OwinEngine
     /// </summary>
     internal sealed class HttpConnection
     {
-        private const int MaxHeadLength = 65536;
-
         private static readonly byte[] HeadEnd = Encoding.ASCII.GetBytes("\r\n\r\n");
 
         private readonly ITransport transport;
@@ -80,7 +78,7 @@ namespace TinyFox.OwinEngine
             {
                 return false;
             }
-            HttpRequestHead request = headLength < 0 ? null : HttpRequestHead.Parse(Encoding.Latin1.GetString(this.buffer, this.start, headLength - HeadEnd.Length));
+            HttpRequestHead request = HttpRequestHead.Parse(Encoding.Latin1.GetString(this.buffer, this.start, headLength - HeadEnd.Length));
             if (request == null)
             {
                 await this.WriteStatusAsync(400);
@@ -119,7 +117,7 @@ namespace TinyFox.OwinEngine
 
         /// <summary>
         /// The length of the head, its blank line included, at start; 0 when the connection ends
-        /// first, -1 when the head grows past MaxHeadLength.
+        /// first.
         /// </summary>
         private async Task<int> ReadHeadAsync()
         {
@@ -130,10 +128,6 @@ namespace TinyFox.OwinEngine
                 if (found >= 0)
                 {
                     return searched + found + HeadEnd.Length - this.start;
-                }
-                if (this.end - this.start >= MaxHeadLength)
-                {
-                    return -1;
                 }
                 searched = Math.Max(this.start, this.end - HeadEnd.Length + 1);
                 if (this.end == this.buffer.Length)
