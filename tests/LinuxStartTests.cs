@@ -1,4 +1,5 @@
 using System.Threading;
+using Codes;
 using Transport;
 using Xunit;
 
@@ -29,6 +30,23 @@ namespace TinyFox.Tests
 
             Assert.Equal(0, cancelled.Runs);
             Assert.Equal(1, expired.Runs);
+        }
+
+        [Fact]
+        public void SetNonBlockingTrueSetsONonblockAndFalseClearsIt()
+        {
+            int socket = LibcApi.Socket(2, 1, 0);
+            try
+            {
+                LibcApi.SetNonBlocking(socket, true);
+                Assert.Equal(2048, LibcApi.Fcntl(socket, 3, 0) & 2048);
+                LibcApi.SetNonBlocking(socket, false);
+                Assert.Equal(0, LibcApi.Fcntl(socket, 3, 0) & 2048);
+            }
+            finally
+            {
+                LibcApi.Close(socket);
+            }
         }
     }
 }

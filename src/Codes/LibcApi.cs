@@ -294,11 +294,11 @@ namespace Codes
             var status = _libc__fcntl(socket, 3, 0);
             if (value)
             {
-                return _libc__fcntl(socket, 4, status & ~2048);
+                return _libc__fcntl(socket, 4, status | 2048);
             }
             else
             {
-                return _libc__fcntl(socket, 4, status | 2048);
+                return _libc__fcntl(socket, 4, status & ~2048);
             }
         }
 

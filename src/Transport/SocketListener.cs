@@ -104,7 +104,7 @@ namespace Transport
                     do
                     {
                     }
-                    while (LibcApi.SetNonBlocking(num2, false) == -1 && LibcApi.GetLastError() == ResultCode.Code4);
+                    while (LibcApi.SetNonBlocking(num2, true) == -1 && LibcApi.GetLastError() == ResultCode.Code4);
                     if (LibcApi.SetNoDelay(num2, true) == -1)
                     {
                         // A NoDelay failure is only logged; the connection is still used.
