@@ -94,13 +94,12 @@ namespace TinyFox.OwinEngine
         {
             get
             {
-                // Each entry keeps only the first value of its header, so {"a","b"} becomes {"a"}.
-                // An empty stored array makes this throw.
+                // Each entry is a shallow copy of its header's values, as the indexer gives it.
                 List<string[]> result = headers.Values.ToList<string[]>();
                 for (int index = 0; index < result.Count; ++index)
                 {
                     string[] strArray = result[index];
-                    result[index] = new string[1] { strArray[0] };
+                    result[index] = HeaderDictionary.CopyValues(strArray);
                 }
                 return (ICollection<string[]>)result;
             }
