@@ -8,19 +8,23 @@ namespace TinyFox.Tests
 {
     public sealed class FrameReaderTests
     {
-        private static byte[] MaskedTextFrame(byte[] payload)
+        /// <summary>
+        /// A final frame of the opcode, masked as a client sends it.
+        /// </summary>
+        internal static byte[] MaskedFrame(int opcode, byte[] payload)
         {
             byte[] mask = { 1, 2, 3, 4 };
+            byte first = (byte)(0x80 | opcode);
             byte[] head = payload.Length < 126
-                ? new byte[] { 0x81, (byte)(0x80 | payload.Length) }
-                : new byte[] { 0x81, 0x80 | 126, (byte)(payload.Length >> 8), (byte)payload.Length };
+                ? new byte[] { first, (byte)(0x80 | payload.Length) }
+                : new byte[] { first, 0x80 | 126, (byte)(payload.Length >> 8), (byte)payload.Length };
             return head.Concat(mask).Concat(payload.Select((b, i) => (byte)(b ^ mask[i % 4]))).ToArray();
         }
 
         [Fact]
         public void AFrameSplitAcrossReadsIsJoined()
         {
-            byte[] frame = MaskedTextFrame(Encoding.ASCII.GetBytes("hello"));
+            byte[] frame = MaskedFrame(1, Encoding.ASCII.GetBytes("hello"));
             FrameReader reader = new FrameReader();
 
             reader.ReceiveBytes(frame, 0, 3);
@@ -37,7 +41,7 @@ namespace TinyFox.Tests
         public void The126LengthFormCarriesTheLengthInTwoBytes()
         {
             byte[] payload = Enumerable.Range(0, 300).Select(i => (byte)i).ToArray();
-            byte[] frames = MaskedTextFrame(payload).Concat(MaskedTextFrame(new byte[] { 42 })).ToArray();
+            byte[] frames = MaskedFrame(1, payload).Concat(MaskedFrame(1, new byte[] { 42 })).ToArray();
             FrameReader reader = new FrameReader();
 
             reader.ReceiveBytes(frames, 0, frames.Length);

@@ -1,7 +1,9 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Reflection;
 using System.Text;
@@ -99,6 +101,51 @@ namespace TinyFox.Tests
                     Assert.Equal(text, Encoding.UTF8.GetString(buffer, 0, result.Count));
                 }
                 await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None);
+            }
+        }
+
+        private static readonly byte[] NormalClosure = { 0x88, 2, 0x03, 0xE8 };
+
+        [Fact]
+        public void APingIsAnsweredWithItsPongAndTheNextMessageStillArrives()
+        {
+            using (TcpClient client = new TcpClient("127.0.0.1", this.server.Port))
+            {
+                NetworkStream stream = this.server.OpenWebSocket(client, "/ws");
+                stream.Write(FrameReaderTests.MaskedFrame(9, Encoding.ASCII.GetBytes("p")).Concat(FrameReaderTests.MaskedFrame(1, Encoding.ASCII.GetBytes("hi"))).ToArray());
+                byte[] answer = new byte[7];
+                stream.ReadExactly(answer);
+
+                Assert.Equal(new byte[] { 0x8A, 1, (byte)'p', 0x81, 2, (byte)'h', (byte)'i' }, answer);
+            }
+        }
+
+        [Fact]
+        public void AReceiveWaitingWhenTheAppClosesEndsAndTheConnectionCloses()
+        {
+            using (TcpClient client = new TcpClient("127.0.0.1", this.server.Port))
+            {
+                NetworkStream stream = this.server.OpenWebSocket(client, "/ws-close");
+                byte[] closing = new byte[4];
+                stream.ReadExactly(closing);
+                Assert.Equal(NormalClosure, closing);
+                stream.Write(FrameReaderTests.MaskedFrame(8, new byte[0]));
+
+                Assert.Empty(ServerFixture.ReadToEnd(stream));
+            }
+        }
+
+        [Theory]
+        [InlineData("/ws-receive-cancelled", "")]
+        [InlineData("/ws-send-cancelled", "\x81\x02hi")]
+        public void ACancelledReceiveOrSendClosesTheWebSocketAndEnds(string path, string sentFirst)
+        {
+            using (TcpClient client = new TcpClient("127.0.0.1", this.server.Port))
+            {
+                NetworkStream stream = this.server.OpenWebSocket(client, path);
+                stream.Write(FrameReaderTests.MaskedFrame(1, Encoding.ASCII.GetBytes("hi")));
+
+                Assert.Equal(Encoding.Latin1.GetBytes(sentFirst).Concat(NormalClosure), ServerFixture.ReadToEnd(stream));
             }
         }
 

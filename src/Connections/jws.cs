@@ -138,22 +138,19 @@ namespace Connections {
                             for (int i = 0; i < payload.Length; ++i)
                                 payload[i] = (byte)((uint)payload[i] ^ (uint)mask[i % 4]);
                         }
-                        if (opcode == 9)
-                            this.SetPingReceived(true);
-                        else {
-                            if (opcode != 10) {
-                                FrameReader.Frame frame = new FrameReader.Frame();
-                                frame.Payload = payload;
-                                frame.IsFinal = isFinal;
-                                frame.PayloadLength = (int)payloadLength;
-                                frame.Opcode = opcode;
-                                this.frames.Enqueue(frame);
-                            }
-                            int remaining = (int)FrameReader.Remaining(offset, count, index);
-                            if (remaining <= 0)
-                                return;
-                            this.ReceiveBytes(buffer, index, remaining);
+                        // A ping is queued for its pong; a pong needs no answer.
+                        if (opcode != 10) {
+                            FrameReader.Frame frame = new FrameReader.Frame();
+                            frame.Payload = payload;
+                            frame.IsFinal = isFinal;
+                            frame.PayloadLength = (int)payloadLength;
+                            frame.Opcode = opcode;
+                            this.frames.Enqueue(frame);
                         }
+                        int remaining = (int)FrameReader.Remaining(offset, count, index);
+                        if (remaining <= 0)
+                            return;
+                        this.ReceiveBytes(buffer, index, remaining);
                     }
                 }
             }
@@ -372,8 +369,10 @@ namespace Connections {
         /// <param name="ar"></param>
         private void OnReadCompleted(IAsyncResult ar) {
             this.lastActivity = TickClock.GetMilliseconds();
-            if (this.closed || Interlocked.CompareExchange(ref this.state, 0, -1000) == 1)
+            if (this.closed || Interlocked.CompareExchange(ref this.state, 0, -1000) == 1) {
+                ((WebSocketConnection.ReadRequest)ar.AsyncState).completion.TrySetResult(new Tuple<int, bool, int>(8, true, 0));
                 return;
+            }
             int num = this.input.EndRead(ar);
             WebSocketConnection.ReadRequest asyncState = (WebSocketConnection.ReadRequest)ar.AsyncState;
             if (num == 0) {
@@ -437,6 +436,10 @@ namespace Connections {
                     }
 
                     request.completion.TrySetResult(new Tuple<int, bool, int>(8, true, 0));
+                } else if (frame.Opcode == 9) {
+                    // A ping gets a pong with its payload; the request waits for the next frame.
+                    this.SendAsync(new ArraySegment<byte>(frame.Payload), 10, true, CancellationToken.None).ContinueWith(new Action<Task>(this.OnPingSent));
+                    this.ProcessFrame(request, this.reader.DequeueFrame());
                 } else
                     this.DeliverFrame(request, frame);
             }
@@ -445,6 +448,7 @@ namespace Connections {
         private void DeliverFrame(WebSocketConnection.ReadRequest request, FrameReader.Frame frame) {
             if (request.cancellation != CancellationToken.None && request.cancellation.IsCancellationRequested) {
                 this.Close(1000, (string)null, CancellationToken.None);
+                request.completion.TrySetCanceled(request.cancellation);
             } else {
                 if (request.Buffer.Count < frame.PayloadLength) {
                     this.Close(1011, (string)null, CancellationToken.None);
@@ -531,14 +535,17 @@ namespace Connections {
             } catch {
             }
 
-            if (this.closed || Interlocked.CompareExchange(ref this.state, 0, -1000) == 1)
+            if (this.closed || Interlocked.CompareExchange(ref this.state, 0, -1000) == 1) {
+                ((WebSocketConnection.WriteRequest)ar.AsyncState).completion.TrySetException(new Exception("The WebSocket is closed."));
                 return;
+            }
             this.output.EndWrite(ar);
             Codes.SocketAsyncResult result = (Codes.SocketAsyncResult)ar;
             bool failed = result.HasError() || result.IsAborted();
             WebSocketConnection.WriteRequest asyncState = (WebSocketConnection.WriteRequest)ar.AsyncState;
             if (asyncState.cancellation != CancellationToken.None && asyncState.cancellation.IsCancellationRequested) {
                 this.Close(1000, (string)null, CancellationToken.None);
+                asyncState.completion.TrySetCanceled(asyncState.cancellation);
             } else {
                 if (failed) {
                     this.closed = true;
