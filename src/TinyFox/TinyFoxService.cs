@@ -86,7 +86,8 @@ namespace TinyFox
             taskCompletionSource.Task.Wait();
         }
         /// <summary>
-        /// Only the first call acts. It throws if RunServer has not yet created stopEvent.
+        /// Only the first call acts. It throws if Start has not been called, and a later call can
+        /// still stop the server.
         /// </summary>
         public static void Stop()
         {
@@ -95,12 +96,12 @@ namespace TinyFox
                 return;
             }
 
-            stopping = true;
-
             if (stopEvent == null)
             {
                 throw new Exception("TinyFox Not Running!");
             }
+
+            stopping = true;
 
             stopEvent.Set();
         }
@@ -109,9 +110,9 @@ namespace TinyFox
         {
             string address = Ipv4Parser.ToAddressString((uint)IpAddress);
 
-            // Accepted range is 1 to 65534, because MaxPort (65535) is excluded. Anything else,
-            // including 0 or negative values, falls back to 8088.
-            if ((Port < 1) || (Port >= IPEndPoint.MaxPort))
+            // Accepted range is 1 to MaxPort (65535). Anything else, including 0 or negative values,
+            // falls back to 8088.
+            if ((Port < 1) || (Port > IPEndPoint.MaxPort))
             {
                 Port = 8088;
             }
@@ -156,9 +157,11 @@ namespace TinyFox
                 TinyFoxService.Stop();
             };
 
+            // Made before Start returns, so that a Stop right after Start finds it.
+            stopEvent = new AutoResetEvent(false);
+
             completion.SetResult(true);
 
-            stopEvent = new AutoResetEvent(false);
             // This thread parks here until Stop signals the event.
             stopEvent.WaitOne();
 
