@@ -89,11 +89,10 @@ namespace Transport
             EpollThreadPool.stopped = true;
             if (EpollThreadPool.condition != IntPtr.Zero)
             {
-                // The broadcast wakes every waiting worker, so each sees stopped and exits.
+                // The broadcast wakes every waiting worker, so each sees stopped and exits. The
+                // woken workers still relock the mutex, so the last one to exit destroys both.
                 LibcApi.CondBroadcast(EpollThreadPool.condition);
             }
-            LibcApi.CondDestroy(EpollThreadPool.condition);
-            LibcApi.MutexDestroy(EpollThreadPool.mutex);
         }
 
         public static void Shutdown()
@@ -136,8 +135,8 @@ namespace Transport
 
         public static void QueueWorkItem(WaitCallback callback, object state)
         {
-            // A null callback is dropped without error.
-            if (callback == null)
+            // A null callback, or one queued after Shutdown, is dropped without error.
+            if (callback == null || EpollThreadPool.stopped)
             {
                 return;
             }
@@ -272,7 +271,11 @@ namespace Transport
                     break;
                 }
             }
-            Interlocked.Decrement(ref EpollThreadPool.threadCount);
+            if (Interlocked.Decrement(ref EpollThreadPool.threadCount) == 0 && EpollThreadPool.stopped)
+            {
+                LibcApi.CondDestroy(EpollThreadPool.condition);
+                LibcApi.MutexDestroy(EpollThreadPool.mutex);
+            }
         }
 
         private static void SignalWorker()
