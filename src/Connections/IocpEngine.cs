@@ -289,11 +289,13 @@ namespace Connections {
                     return;// 操作正在后台执行
                 }
                 (*overlapped).State.Pending = 0;
-                // The connection is released and the pin freed before the waiter is completed with
-                // -1, so its continuation never sees a pinned buffer or a live socket.
-                ReleaseConnection(context);
+                // The pin is freed and the operation dropped while the structure is still the
+                // connection's; ReleaseConnection then returns it to the pool. Both happen before
+                // the waiter is completed with -1, so its continuation never sees a pinned buffer
+                // or a live socket.
                 if (handle.IsAllocated) handle.Free();
                 ConnectionRegistry.Release((*overlapped).OperationId);
+                ReleaseConnection(context);
                 completion.SetResult(-1);
             }
         }
@@ -506,10 +508,12 @@ namespace Connections {
             if ((System.IntPtr)overlapped != System.IntPtr.Zero) {
                 PendingOperation operation; ConnectionRegistry.TryTake((*overlapped).OperationId, out operation);
                 if (null != operation) {
-                    operation.Handle.Free();
-                    // Only receive and send waiters are completed here; their result is always -1
-                    // whichever error code arrived.
-                    if ((*overlapped).Operation == NativeIo.Operation.Receive || (*overlapped).Operation == NativeIo.Operation.Send) {
+                    // A file transmit without a header buffer has no pin to free.
+                    if (operation.Handle.IsAllocated) operation.Handle.Free();
+                    // Receive, send and file transmit waiters are completed here; their result is
+                    // always -1 whichever error code arrived.
+                    if ((*overlapped).Operation == NativeIo.Operation.Receive || (*overlapped).Operation == NativeIo.Operation.Send
+                        || (*overlapped).Operation == NativeIo.Operation.TransmitFile) {
                         completion = operation.completion;
                     }
                     (*overlapped).OperationId = -1;
@@ -693,6 +697,8 @@ namespace Connections {
                     ulong errno = OpenSslNative.GetErrorCode();
                     System.Console.WriteLine("** WinSslSocket的SendAsync函数中，SSL_write函数写入SSL失败，函数返回值是：{0}, errno:{1}",
                         written, errno);
+                    // The same call would fail again with the same count.
+                    return false;
                 }
             }
         }
