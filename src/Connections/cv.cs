@@ -99,8 +99,9 @@ namespace Connections {
                         string fileNameWithoutExtension = Path.GetFileNameWithoutExtension(manifestResourceName);
                         if (!string.IsNullOrEmpty(fileNameWithoutExtension) &&
                             !AssemblyResolver.loaded.ContainsKey(fileNameWithoutExtension)) {
-                            Assembly fromStream = AssemblyResolver.LoadFromStreams(assembly.GetManifestResourceStream(manifestResourceName),
-                                (Stream)null);
+                            Assembly fromStream;
+                            using (Stream resourceStream = assembly.GetManifestResourceStream(manifestResourceName))
+                                fromStream = AssemblyResolver.LoadFromStreams(resourceStream, (Stream)null);
                             AssemblyResolver.loaded[fileNameWithoutExtension] = fromStream;
                         }
                     }
