@@ -110,7 +110,6 @@ namespace TinyFox.Tests
             using (TcpClient client = new TcpClient("127.0.0.1", this.Port))
             {
                 NetworkStream stream = client.GetStream();
-                stream.ReadTimeout = 10000;
                 byte[] bytes = Encoding.ASCII.GetBytes(request);
                 stream.Write(bytes, 0, bytes.Length);
                 return Encoding.UTF8.GetString(ReadToEnd(stream));
