@@ -607,8 +607,8 @@ namespace Codes
         internal enum EpollOp : int
         {
             Add = 1,
-            Modify = 2,
-            Delete = 3,
+            Delete = 2,
+            Modify = 3,
         }
 
         /// <summary>

@@ -133,7 +133,7 @@ namespace Transport
 			int epoll = ((kind == IoResult.Readable) ? readEpoll : writeEpoll);
 			if (Interlocked.CompareExchange(ref array[slot], val, null) != null)
 			{
-				LibcApi.EpollControl(epoll, LibcApi.EpollOp.Modify, slot, null);
+				LibcApi.EpollControl(epoll, LibcApi.EpollOp.Delete, slot, null);
 				if (kind == IoResult.Readable)
 				{
 					CompleteRead(slot, IoResult.Failed);
@@ -170,7 +170,7 @@ namespace Transport
 			Interlocked.Increment(ref pendingCount);
 			while (true)
 			{
-				if (LibcApi.EpollControl(epoll, LibcApi.EpollOp.Delete, slot, &value2) == 0)
+				if (LibcApi.EpollControl(epoll, LibcApi.EpollOp.Modify, slot, &value2) == 0)
 				{
 					return true;
 				}
@@ -214,13 +214,13 @@ namespace Transport
 				if (val != null)
 				{
 					TimeoutScheduler.Cancel(val.timer, val.Run);
-					LibcApi.EpollControl(readEpoll, LibcApi.EpollOp.Modify, slot, null);
+					LibcApi.EpollControl(readEpoll, LibcApi.EpollOp.Delete, slot, null);
 				}
 				val = Interlocked.Exchange(ref writeOperations[slot], null);
 				if (val != null)
 				{
 					TimeoutScheduler.Cancel(val.timer, val.Run);
-					LibcApi.EpollControl(writeEpoll, LibcApi.EpollOp.Modify, slot, null);
+					LibcApi.EpollControl(writeEpoll, LibcApi.EpollOp.Delete, slot, null);
 				}
 				SocketDispatcher.Register(slot);
 			}
@@ -321,11 +321,11 @@ namespace Transport
 				result = IoResult.None;
 				if (kind == IoResult.Readable)
 				{
-					LibcApi.EpollControl(readEpoll, LibcApi.EpollOp.Modify, slot, null);
+					LibcApi.EpollControl(readEpoll, LibcApi.EpollOp.Delete, slot, null);
 					CompleteRead(slot, IoResult.None);
 					return;
 				}
-				LibcApi.EpollControl(writeEpoll, LibcApi.EpollOp.Modify, slot, null);
+				LibcApi.EpollControl(writeEpoll, LibcApi.EpollOp.Delete, slot, null);
 				CompleteWrite(slot, IoResult.None);
 			}
 		}
