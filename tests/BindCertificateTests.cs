@@ -53,9 +53,9 @@ namespace TinyFox.Tests
 
             IocpEngine.BindCertificate(files[0], files[1], null);
 
-            IntPtr ssl = OpenSslNative.GetDefaultContext();
+            IntPtr ssl = OpenSslNative.NewSsl();
             Assert.NotEqual(IntPtr.Zero, ssl);
-            OpenSslNative.DisposeContext(ssl);
+            OpenSslNative.DisposeSsl(ssl);
         }
 
         [Fact]

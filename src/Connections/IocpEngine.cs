@@ -109,7 +109,7 @@ namespace Connections {
         private static async System.Threading.Tasks.Task<NativeSlot> HandshakeAsync(System.IntPtr socket) {
             // 读取远程请求
             byte[] buffer = null;
-            System.IntPtr ssl = OpenSslNative.GetDefaultContext();
+            System.IntPtr ssl = OpenSslNative.NewSsl();
             if (System.IntPtr.Zero == ssl) {
                 PostReceive(socket);
                 System.Console.WriteLine("*** 在Ssl握手函数中，无法创建默认ssl对象，可能是没有绑定任何证书造成的");
@@ -117,12 +117,12 @@ namespace Connections {
             }
             System.IntPtr readBio = System.IntPtr.Zero;
             System.IntPtr writeBio = System.IntPtr.Zero;
-            readBio = OpenSslNative.GetSslHandle(OpenSslNative.NewSslMethod());
-            writeBio = OpenSslNative.GetSslHandle(OpenSslNative.NewSslMethod());
-            OpenSslNative.SetCtxOption(readBio, -1);
-            OpenSslNative.SetCtxOption(writeBio, -1);
+            readBio = OpenSslNative.NewBio(OpenSslNative.MemoryBioMethod());
+            writeBio = OpenSslNative.NewBio(OpenSslNative.MemoryBioMethod());
+            OpenSslNative.SetMemEofReturn(readBio, -1);
+            OpenSslNative.SetMemEofReturn(writeBio, -1);
             OpenSslNative.SetBio(ssl, readBio, writeBio);
-            OpenSslNative.FreeSslHandle(ssl);
+            OpenSslNative.SetAcceptState(ssl);
             bool finished = false;
             buffer = RentBuffer();
             do {
@@ -132,37 +132,37 @@ namespace Connections {
                 // Zero or fewer bytes means the read failed or the peer closed. The context is
                 // disposed and the buffer is pooled again; no receive is posted.
                 if (received <= 0) {
-                    OpenSslNative.DisposeContext(ssl);
+                    OpenSslNative.DisposeSsl(ssl);
                     ReturnBuffer(buffer); return null;
                 }
                 GetRecordLength(buffer);
                 int written = OpenSslNative.WriteBytes(readBio, buffer, received); if (written <= 0) {
                     System.Console.WriteLine("将远程数据写入BIO失败，ErroNo={0}", OpenSslNative.GetSslError(ssl, written));
-                    OpenSslNative.DisposeContext(ssl);
+                    OpenSslNative.DisposeSsl(ssl);
                     PostReceive(socket);
                     ReturnBuffer(buffer); return null;
                 }
                 OpenSslNative.SslErrorCode error = OpenSslNative.SslErrorCode.None;
                 // 保证同一ssl对象的不会发起多个任务操作
                 lock (sslLock) {
-                    int result = OpenSslNative.PendingBytes(ssl);
+                    int result = OpenSslNative.DoHandshake(ssl);
                     finished = 1 == result; if (finished) error = OpenSslNative.SslErrorCode.None;
                     else error = OpenSslNative.GetSslError(ssl, result);
                 }
                 if (OpenSslNative.SslErrorCode.SslError == error || OpenSslNative.SslErrorCode.Syscall == error) {
                     System.Console.WriteLine("握手失败，一般是客户端发送了非法的SSL握手封包造成的。SSL Errno:{0}, 将断开连接。", OpenSslNative.DescribeSslError(error));
-                    OpenSslNative.DisposeContext(ssl);
+                    OpenSslNative.DisposeSsl(ssl);
                     PostReceive(socket);
                     ReturnBuffer(buffer); return null;
                 }
                 // Any handshake output produced by the bytes just fed in is sent before the next
                 // read, because the client waits for it before sending more.
-                int pending = OpenSslNative.WriteSsl(writeBio);
+                int pending = OpenSslNative.PendingBytes(writeBio);
                 if (pending > 0) {
                     int read = OpenSslNative.ReadBytes(writeBio, buffer, buffer.Length);
                     if (read <= 0) {
                         System.Console.WriteLine("应该向客户端应答长度为{0}字节的握手数据，但BIO_read取得的数据长度为:{1}, Errno:{2}", pending, read, OpenSslNative.GetSslError(ssl, read));
-                        OpenSslNative.DisposeContext(ssl);
+                        OpenSslNative.DisposeSsl(ssl);
                         PostReceive(socket);
                         return null;
                     }
@@ -170,7 +170,7 @@ namespace Connections {
                     WriteSocket(socket, buffer, 0, read, completion);
                     int sent = await completion.Task;
                     if (sent <= 0) {
-                        OpenSslNative.DisposeContext(ssl);
+                        OpenSslNative.DisposeSsl(ssl);
                         ReturnBuffer(buffer); return null;
                     }
                 }
@@ -179,13 +179,12 @@ namespace Connections {
                 if (finished) break;
             } while (true);
             ReturnBuffer(buffer);
-            // The fields are mapped by position: readBio goes in Context, writeBio in Handle and
-            // the ssl object in Buffer. SecureSocketStream reads ciphertext from Handle and passes
-            // Buffer to SslWrite, so this order must match.
+            // SecureSocketStream reads the ciphertext to send from WriteBio, writes what the socket
+            // gives into ReadBio and passes Ssl to SslRead and SslWrite.
             return new NativeSlot {
-                Context = readBio,
-                Handle = writeBio,
-                Buffer = ssl
+                ReadBio = readBio,
+                WriteBio = writeBio,
+                Ssl = ssl
             };
         }
 
@@ -646,17 +645,17 @@ namespace Connections {
             if (!IsOpen || null == current)
                 return -1;
             while (true) {
-                int read = SslRead(current.Buffer, buffer, offset, count);
+                int read = SslRead(current.Ssl, buffer, offset, count);
                 if (read > 0)
                     return read;
-                OpenSslNative.SslErrorCode error = OpenSslNative.GetSslError(current.Buffer, read);
+                OpenSslNative.SslErrorCode error = OpenSslNative.GetSslError(current.Ssl, read);
                 if (OpenSslNative.SslErrorCode.WantRead != error && OpenSslNative.SslErrorCode.WantWrite != error)
                     return -1;
                 if (!await WriteAsync(buffer, offset, 0))
                     return -1;
                 byte[] data = BufferPool.Rent();
                 int received = await ReadChunkAsync(data, 0, data.Length);
-                int written = received > 0 ? OpenSslNative.WriteBytes(current.Context, data, received) : -1;
+                int written = received > 0 ? OpenSslNative.WriteBytes(current.ReadBio, data, received) : -1;
                 BufferPool.Return(data);
                 if (written <= 0)
                     return -1;
@@ -674,9 +673,9 @@ namespace Connections {
                 return false;
             while (true) {
                 // 将（剩余的）加密后的数据发送给远端/应用层
-                while (OpenSslNative.WriteSsl(slot.Handle) > 0) {
+                while (OpenSslNative.PendingBytes(slot.WriteBio) > 0) {
                     byte[] data = BufferPool.Rent(); // 获取原始数据
-                    int length = OpenSslNative.ReadBytes(slot.Handle, data, data.Length);
+                    int length = OpenSslNative.ReadBytes(slot.WriteBio, data, data.Length);
                     bool sent = await WriteAllAsync(data, 0, length); // 异步向远端发送原始数据
 
                     BufferPool.Return(data); // 回收缓存
@@ -690,7 +689,7 @@ namespace Connections {
                 if (count <= 0)
                     return true;
 
-                int written = SslWrite(slot.Buffer, buffer, offset, count);
+                int written = SslWrite(slot.Ssl, buffer, offset, count);
                 if (written > 0) {
                     offset += written; count -= written;
                 } else {
@@ -750,15 +749,15 @@ namespace Connections {
                 return;
             // Ciphertext still in the output BIO is sent before the context is disposed. Send
             // errors are swallowed because the connection is closing anyway.
-            byte[] data = null; int length = OpenSslNative.WriteSsl(current.Handle);
+            byte[] data = null; int length = OpenSslNative.PendingBytes(current.WriteBio);
             if (length > 0) {
                 data = new byte[length];
-                length = OpenSslNative.ReadBytes(current.Handle, data, length);
+                length = OpenSslNative.ReadBytes(current.WriteBio, data, length);
                 if (length > 0) {
                     try { await WriteAllAsync(data, 0, length); } catch { }
                 }
             }
-            OpenSslNative.DisposeContext(current.Buffer); Close();
+            OpenSslNative.DisposeSsl(current.Ssl); Close();
         }
 
         private static class BufferPool {

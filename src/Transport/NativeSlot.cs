@@ -4,10 +4,10 @@ namespace Transport
 {
 	internal class NativeSlot
 	{
-		internal IntPtr Handle;
+		internal IntPtr WriteBio;
 
-		internal IntPtr Context;
+		internal IntPtr ReadBio;
 
-		internal IntPtr Buffer;
+		internal IntPtr Ssl;
 	}
 }

@@ -437,7 +437,7 @@ namespace App.Ssl.Interop
 			}
 		}
 
-		internal static IntPtr GetDefaultContext()
+		internal static IntPtr NewSsl()
 		{
 			if (defaultContext == IntPtr.Zero)
 			{
@@ -446,7 +446,7 @@ namespace App.Ssl.Interop
 			return _m__SSL_new(defaultContext);
 		}
 
-		internal static void DisposeContext(IntPtr ssl)
+		internal static void DisposeSsl(IntPtr ssl)
 		{
 			if (!(ssl == IntPtr.Zero))
 			{
@@ -517,22 +517,22 @@ namespace App.Ssl.Interop
 			return getIntFn(ssl);
 		}
 
-		internal static IntPtr GetSslHandle(IntPtr ssl)
+		internal static IntPtr NewBio(IntPtr method)
 		{
-			return _m__BIO_new(ssl);
+			return _m__BIO_new(method);
 		}
 
-		internal static IntPtr NewSslMethod()
+		internal static IntPtr MemoryBioMethod()
 		{
 			return _m__BIO_s_mem();
 		}
 
-		internal static int SetCtxOption(IntPtr ssl, int option)
+		internal static int SetMemEofReturn(IntPtr bio, int value)
 		{
-			return _m__BIO_set_mem_eof_return(ssl, option);
+			return _m__BIO_set_mem_eof_return(bio, value);
 		}
 
-		internal static void FreeSslHandle(IntPtr ssl)
+		internal static void SetAcceptState(IntPtr ssl)
 		{
 			_m__SSL_set_accept_state(ssl);
 		}
@@ -547,22 +547,22 @@ namespace App.Ssl.Interop
 			return readSslNativeFn(ssl);
 		}
 
-		internal static int WriteSsl(IntPtr ssl)
+		internal static int PendingBytes(IntPtr bio)
 		{
-			return _m__BIO_ctrl_pending(ssl);
+			return _m__BIO_ctrl_pending(bio);
 		}
 
-		internal static int ReadBytes(IntPtr ssl, byte[] buffer, int count)
+		internal static int ReadBytes(IntPtr bio, byte[] buffer, int count)
 		{
-			return _m__BIO_read(ssl, buffer, count);
+			return _m__BIO_read(bio, buffer, count);
 		}
 
-		internal static int WriteBytes(IntPtr ssl, byte[] buffer, int count)
+		internal static int WriteBytes(IntPtr bio, byte[] buffer, int count)
 		{
-			return _m__BIO_write(ssl, buffer, count);
+			return _m__BIO_write(bio, buffer, count);
 		}
 
-		internal static int PendingBytes(IntPtr ssl)
+		internal static int DoHandshake(IntPtr ssl)
 		{
 			return _m__SSL_do_handshake(ssl);
 		}
