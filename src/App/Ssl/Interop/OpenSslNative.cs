@@ -68,17 +68,17 @@ namespace App.Ssl.Interop
 
 		private static LoadVerifyLocationsFn _m__SSL_CTX_load_verify_locations;
 
-		private static SetVerifyModeFn _m__SSL_CTX_set_verify_depth;
+		private static SetVerifyDepthFn _m__SSL_CTX_set_verify_depth;
 
 		[MarshalAs(UnmanagedType.FunctionPtr)]
 		private static SetVerifyCallbackFn setVerifyCallbackFn;
 
 		private static CheckPrivateKeyFn _m__SSL_CTX_check_private_key;
 
-		private static SetTmpDhFn _m__SSL_CTX_set_session_id_context;
+		private static SetSessionIdContextFn _m__SSL_CTX_set_session_id_context;
 
 		[MarshalAs(UnmanagedType.FunctionPtr)]
-		private static GetNextProtoFn _m__SSL_new;
+		private static NewObjectFn _m__SSL_new;
 
 		private static SetOptionsFn setOptionsFn;
 
@@ -88,9 +88,9 @@ namespace App.Ssl.Interop
 
 		private static ContextCtrlFn contextCtrlFn;
 
-		private static ReadSslFn _m__SSL_shutdown;
+		private static ShutdownSslFn _m__SSL_shutdown;
 
-		private static DataCopyFn _m__SSL_free;
+		private static FreeSslFn _m__SSL_free;
 
 		internal static Action<IntPtr> SessionReleaser;
 
@@ -110,26 +110,26 @@ namespace App.Ssl.Interop
 
 		private static CryptoLockCountFn _m__CRYPTO_num_locks;
 
-		private static SetVerifyCallbackNativeFn _m__SSL_CTX_callback_ctrl;
+		private static CallbackCtrlFn _m__SSL_CTX_callback_ctrl;
 
 		private static SetTlsExtCallbackFn setTlsExtCallbackFn;
 
-		private static SetHostnameFn _m__SSL_set_SSL_CTX;
+		private static SetSslContextFn _m__SSL_set_SSL_CTX;
 
 		[MarshalAs(UnmanagedType.FunctionPtr)]
-		private static GetSslFn _m__SSL_get_SSL_CTX;
+		private static GetSslContextFn _m__SSL_get_SSL_CTX;
 
-		private static ErrorStringPtrFn _m__SSL_get_servername;
+		private static GetServerNameFn _m__SSL_get_servername;
 
 		private static CreateFn createFn;
 
 		private static GetIntFn getIntFn;
 
-		private static GetNextProtoFn _m__BIO_new;
+		private static NewObjectFn _m__BIO_new;
 
 		private static NewMethodFn _m__BIO_s_mem;
 
-		private static SetCtxOptionFn _m__BIO_set_mem_eof_return;
+		private static SetMemEofReturnFn _m__BIO_set_mem_eof_return;
 
 		private static SetCtxCtrlFn setCtxCtrlFn;
 
@@ -139,7 +139,7 @@ namespace App.Ssl.Interop
 
 		private static CleanupFn _m__ERR_clear_error;
 
-		private static SetBioFn _m__SSL_set_accept_state;
+		private static SetAcceptStateFn _m__SSL_set_accept_state;
 
 		private static SetBioPairFn _m__SSL_set_bio;
 
@@ -149,7 +149,7 @@ namespace App.Ssl.Interop
 
 		private static ReadSslNativeFn readSslNativeFn;
 
-		private static WriteSslNativeFn _m__BIO_ctrl_pending;
+		private static CtrlPendingFn _m__BIO_ctrl_pending;
 
 		[MarshalAs(UnmanagedType.FunctionPtr)]
 		private static ReadBytesFn _m__BIO_read;
@@ -157,7 +157,7 @@ namespace App.Ssl.Interop
 		private static WriteBytesFn _m__BIO_write;
 
 		[MarshalAs(UnmanagedType.FunctionPtr)]
-		private static PendingFn _m__SSL_do_handshake;
+		private static DoHandshakeFn _m__SSL_do_handshake;
 
 		[MarshalAs(UnmanagedType.FunctionPtr)]
 		private static ShutdownSslFn shutdownSslFn;
@@ -287,11 +287,11 @@ namespace App.Ssl.Interop
 			byte[] bytes = Encoding.ASCII.GetBytes("1111abedef");
 			Marshal.Copy(bytes, 0, sessionIdBuffer, bytes.Length);
 			_m__SSL_CTX_set_session_id_context(context, (char*)sessionIdBuffer.ToPointer(), 100);
-			if (_m__SSL_CTX_use_certificate_file(context, certificateFile, SslVerifyMode.VerifyNone) != 1)
+			if (_m__SSL_CTX_use_certificate_file(context, certificateFile, SslFileType.Pem) != 1)
 			{
 				throw new Exception("Use certificate failure.");
 			}
-			if (_m__SSL_CTX_use_PrivateKey_file(context, privateKeyFile, SslVerifyMode.VerifyNone) != 1)
+			if (_m__SSL_CTX_use_PrivateKey_file(context, privateKeyFile, SslFileType.Pem) != 1)
 			{
 				throw new Exception("Use privateKey failure.");
 			}
@@ -578,11 +578,11 @@ namespace App.Ssl.Interop
 
 		private delegate void SslFreeFn(IntPtr p0);
 
-		private delegate int SetVerifyCallbackNativeFn(IntPtr p0, int p1, IntPtr p2);
+		private delegate int CallbackCtrlFn(IntPtr p0, int p1, IntPtr p2);
 
-		private delegate IntPtr SetHostnameFn(IntPtr p0, IntPtr p1);
+		private delegate IntPtr SetSslContextFn(IntPtr p0, IntPtr p1);
 
-		private unsafe delegate sbyte* ErrorStringPtrFn(IntPtr p0, int p1);
+		private unsafe delegate sbyte* GetServerNameFn(IntPtr p0, int p1);
 
 		private delegate int GetIntFn(IntPtr p0);
 
@@ -609,7 +609,7 @@ namespace App.Ssl.Interop
 			VerifyFailIfNoCert = 4
 		}
 
-		private delegate void SetBioFn(IntPtr p0);
+		private delegate void SetAcceptStateFn(IntPtr p0);
 
 		private enum SslSessionFlags
 		{
@@ -631,7 +631,7 @@ namespace App.Ssl.Interop
 
 		private delegate void LoadErrorStringsFn();
 
-		private delegate int PendingFn(IntPtr p0);
+		private delegate int DoHandshakeFn(IntPtr p0);
 
 		private delegate IntPtr Tls11MethodFn();
 
@@ -639,13 +639,13 @@ namespace App.Ssl.Interop
 
 		private delegate IntPtr NewContextFn(IntPtr p0);
 
-		private delegate int UseCertificateFn(IntPtr p0, [MarshalAs(UnmanagedType.LPStr)] string p1, SslVerifyMode p2);
+		private delegate int UseCertificateFn(IntPtr p0, [MarshalAs(UnmanagedType.LPStr)] string p1, SslFileType p2);
 
 		private delegate int LoadVerifyLocationsFn(IntPtr p0, [MarshalAs(UnmanagedType.LPStr)] string p1, [MarshalAs(UnmanagedType.LPStr)] string p2);
 
 		private delegate void SetVerifyCallbackFn(IntPtr p0, int p1, [MarshalAs(UnmanagedType.FunctionPtr)] Delegate p2);
 
-		private unsafe delegate int SetTmpDhFn(IntPtr p0, char* p1, int p2);
+		private unsafe delegate int SetSessionIdContextFn(IntPtr p0, char* p1, int p2);
 
 		private delegate int SetOptionsFn(IntPtr p0, int p1);
 
@@ -664,15 +664,15 @@ namespace App.Ssl.Interop
 		private delegate int SetTlsExtCallbackFn(IntPtr p0, int p1, int p2, IntPtr p3);
 
 		[SuppressUnmanagedCodeSecurity]
-		private delegate IntPtr GetSslFn(IntPtr p0);
+		private delegate IntPtr GetSslContextFn(IntPtr p0);
 
 		private delegate IntPtr CreateFn(IntPtr p0);
 
-		private delegate IntPtr GetNextProtoFn(IntPtr p0);
+		private delegate IntPtr NewObjectFn(IntPtr p0);
 
 		private delegate IntPtr TmpRsaKeyCallback(IntPtr p0, int p1, int p2);
 
-		private delegate int SetCtxOptionFn(IntPtr p0, int p1);
+		private delegate int SetMemEofReturnFn(IntPtr p0, int p1);
 
 		private delegate void LockingCallback(int p0, int p1, IntPtr p2, int p3);
 
@@ -709,7 +709,7 @@ namespace App.Ssl.Interop
 
 		private delegate void SetSessionFn(IntPtr p0, IntPtr p1);
 
-		private delegate int WriteSslNativeFn(IntPtr p0);
+		private delegate int CtrlPendingFn(IntPtr p0);
 
 		private delegate int InitFn();
 
@@ -725,9 +725,9 @@ namespace App.Ssl.Interop
 
 		private delegate void FreeContextFn(IntPtr p0);
 
-		private delegate int UsePrivateKeyFn(IntPtr p0, [MarshalAs(UnmanagedType.LPStr)] string p1, SslVerifyMode p2);
+		private delegate int UsePrivateKeyFn(IntPtr p0, [MarshalAs(UnmanagedType.LPStr)] string p1, SslFileType p2);
 
-		private delegate void SetVerifyModeFn(IntPtr p0, int p1);
+		private delegate void SetVerifyDepthFn(IntPtr p0, int p1);
 
 		private delegate int CheckPrivateKeyFn(IntPtr p0);
 
