@@ -133,7 +133,7 @@ namespace TinyFox
             }
             else
             {
-                IoHelpers.Connect(address, (ushort)Port, OwinAppBuilder.Accept);
+                IoHelpers.Listen(address, (ushort)Port, OwinAppBuilder.Accept);
             }
 
             Console.WriteLine("========================================================================");

@@ -8,28 +8,29 @@ namespace Transport
     public static class IoHelpers
     {
         /// <summary>
-        /// Passed as the last argument of every Recv and Send call below; 16 * 1024 = 16384.
+        /// The flags of every Recv and Send call below: a send to a peer that has gone fails with
+        /// EPIPE instead of raising SIGPIPE.
         /// </summary>
-        const int bufferSize = 16 * 1024;
+        const int MSG_NOSIGNAL = 0x4000;
 
-        public static void Connect(string address, ushort port, Action<ITransport> onNewSocket)
+        public static void Listen(string address, ushort port, Action<ITransport> onNewSocket)
         {
-            Connect(address, port, false, onNewSocket);
+            Listen(address, port, false, onNewSocket);
         }
 
-        public static void ConnectSecure(string address, ushort port, Action<ITransport> onNewSocket)
+        public static void ListenSecure(string address, ushort port, Action<ITransport> onNewSocket)
         {
-            Connect(address, port, true, onNewSocket);
+            Listen(address, port, true, onNewSocket);
         }
 
         /// <summary>
-        /// Shared by Connect and ConnectSecure, which differ only in isSecure. onNewSocket is
+        /// Shared by Listen and ListenSecure, which differ only in isSecure. onNewSocket is
         /// handed on to the SocketListener.
         /// </summary>
-        private static void Connect(string address, ushort port, bool isSecure, Action<ITransport> onNewSocket)
+        private static void Listen(string address, ushort port, bool isSecure, Action<ITransport> onNewSocket)
         {
-            var invoker = new SocketListener(address, port, isSecure, onNewSocket);
-            invoker.Start2();
+            var listener = new SocketListener(address, port, isSecure, onNewSocket);
+            listener.Start();
         }
 
         internal static void StartReceive(int sfd, byte[] buffer, int offset, int count, TaskCompletionSource<int> tcs)
@@ -133,7 +134,7 @@ namespace Transport
                     return;
                 }
 
-                var readLength = LibcApi.Recv(Handle, Buffer, Offset, Count, bufferSize);
+                var readLength = LibcApi.Recv(Handle, Buffer, Offset, Count, MSG_NOSIGNAL);
                 if (readLength == -1)
                 {
                     var errno = LibcApi.GetLastError();
@@ -257,7 +258,7 @@ namespace Transport
                     return;
                 }
 
-                var bytesSent = LibcApi.Send(Handle, Buffer, Offset, Count, bufferSize);
+                var bytesSent = LibcApi.Send(Handle, Buffer, Offset, Count, MSG_NOSIGNAL);
                 if (bytesSent == -1)
                 {
                     var errno = LibcApi.GetLastError();

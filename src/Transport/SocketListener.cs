@@ -13,7 +13,7 @@ namespace Transport
     {
         private int listenSocket;
 
-        private bool flag;
+        private bool isSecure;
 
         private int port;
 
@@ -37,30 +37,30 @@ namespace Transport
 
         public static readonly ushort SolSocketLevel = 1;
 
-        public unsafe SocketListener(string host, ushort port, bool flag, Action<ITransport> onAccept)
+        public unsafe SocketListener(string host, ushort port, bool isSecure, Action<ITransport> onAccept)
         {
             this.port = (int)port;
-            this.flag = flag;
+            this.isSecure = isSecure;
             this.onAccept = onAccept;
             this.address = Ipv4Parser.Parse(host);
-            int num = LibcApi.Socket((int)SocketListener.InetDomain, (int)SocketListener.StreamType, (int)SocketListener.Protocol);
-            int num2 = 1;
+            int socket = LibcApi.Socket(SocketListener.InetDomain, SocketListener.StreamType, SocketListener.Protocol);
+            int enable = 1;
             // The reuse option lets a restart bind the port while old connections linger.
-            LibcApi.SetSockOpt(num, (int)SocketListener.SolSocketLevel, SocketListener.ReuseAddressOption, &num2, 4);
+            LibcApi.SetSockOpt(socket, SocketListener.SolSocketLevel, SocketListener.ReuseAddressOption, &enable, 4);
             PlatformInfo.SockAddrIn sockAddr = new PlatformInfo.SockAddrIn(host, port);
             // A bind failure throws with the errno, and the socket is left unassigned.
-            if (LibcApi.Bind(num, &sockAddr, (uint)sizeof(PlatformInfo.SockAddrIn)) == -1)
+            if (LibcApi.Bind(socket, &sockAddr, (uint)sizeof(PlatformInfo.SockAddrIn)) == -1)
             {
                 ResultCode error = LibcApi.GetLastError();
                 throw new Exception("绑定Socket到侦听地址失败. Errno: " + error.ToString());
             }
             // The backlog is 2048 pending connections.
-            LibcApi.Listen(num, 2048);
-            SocketListener.EnsureBufferSize(num, 3);
-            this.listenSocket = num;
+            LibcApi.Listen(socket, 2048);
+            SocketListener.EnsureDeferAccept(socket, 3);
+            this.listenSocket = socket;
         }
 
-        public void Start2()
+        public void Start()
         {
             // A background thread, so the accept loop does not keep the process alive.
             new Thread(new ThreadStart(this.AcceptLoop))
@@ -74,12 +74,12 @@ namespace Transport
         {
             while (true)
             {
-                // peer and num are reset each pass because Accept writes the peer address and its
+                // peer and length are reset each pass because Accept writes the peer address and its
                 // actual length.
                 PlatformInfo.SockAddrIn peer = default(PlatformInfo.SockAddrIn);
-                int num = sizeof(PlatformInfo.SockAddrIn);
-                int num2 = LibcApi.Accept(this.listenSocket, &peer, &num);
-                if (num2 < 0)
+                int length = sizeof(PlatformInfo.SockAddrIn);
+                int client = LibcApi.Accept(this.listenSocket, &peer, &length);
+                if (client < 0)
                 {
                     // Code11 and Code4 retry at once and Code24 retries after 50 ms. Any other
                     // error ends the loop, and no further connections are accepted.
@@ -104,13 +104,13 @@ namespace Transport
                     do
                     {
                     }
-                    while (LibcApi.SetNonBlocking(num2, true) == -1 && LibcApi.GetLastError() == ResultCode.Code4);
-                    if (LibcApi.SetNoDelay(num2, true) == -1)
+                    while (LibcApi.SetNonBlocking(client, true) == -1 && LibcApi.GetLastError() == ResultCode.Code4);
+                    if (LibcApi.SetNoDelay(client, true) == -1)
                     {
                         // A NoDelay failure is only logged; the connection is still used.
                         Console.WriteLine("为新SOCKET设置NoDelay属性失败. Errno=" + LibcApi.GetLastError());
                     }
-                    ClientConnection connection = new ClientConnection(num2);
+                    ClientConnection connection = new ClientConnection(client);
                     this.onAccept(connection);
                 }
                 catch (ThreadAbortException)
@@ -122,36 +122,36 @@ namespace Transport
                 {
                     // If wrapping or the callback throws, the socket is shut down and closed so
                     // the descriptor is not lost.
-                    LibcApi.Shutdown(num2, 2);
-                    LibcApi.Close(num2);
+                    LibcApi.Shutdown(client, 2);
+                    LibcApi.Close(client);
                 }
             }
         }
 
         /// <summary>
-        /// Raises option 9 at level 6 to at least minimum. It returns 0 if the first read fails,
-        /// the current value if already high enough, otherwise the value read back, which may
-        /// differ from minimum.
+        /// Raises TCP_DEFER_ACCEPT (at level 6, IPPROTO_TCP) to at least minimum seconds. It
+        /// returns 0 if the first read fails, the current value if already high enough, otherwise
+        /// the value read back, which may differ from minimum.
         /// </summary>
-        public static unsafe int EnsureBufferSize(int socket, int minimum)
+        public static unsafe int EnsureDeferAccept(int socket, int minimum)
         {
-            int num = 6;
-            int num2 = 0;
-            int num3 = 4;
-            if (LibcApi.GetSockOpt(socket, num, 9, &num2, &num3) != 0)
+            int level = 6;
+            int seconds = 0;
+            int length = 4;
+            if (LibcApi.GetSockOpt(socket, level, SocketListener.DeferAcceptOption, &seconds, &length) != 0)
             {
                 return 0;
             }
-            if (num2 >= minimum)
+            if (seconds >= minimum)
             {
-                return num2;
+                return seconds;
             }
-            num2 = minimum;
-            LibcApi.SetSockOpt(socket, num, 9, &num2, 4);
-            num2 = 0;
-            num3 = 4;
-            LibcApi.GetSockOpt(socket, num, 9, &num2, &num3);
-            return num2;
+            seconds = minimum;
+            LibcApi.SetSockOpt(socket, level, SocketListener.DeferAcceptOption, &seconds, 4);
+            seconds = 0;
+            length = 4;
+            LibcApi.GetSockOpt(socket, level, SocketListener.DeferAcceptOption, &seconds, &length);
+            return seconds;
         }
     }
 }
