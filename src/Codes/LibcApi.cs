@@ -579,11 +579,10 @@ namespace Codes
         #region structures
 
         /// <summary>
-        /// The size follows the process word size: 4 × 8 + 8 = 40 bytes in a 64-bit process and 4 ×
-        /// 4 + 8 = 24 in a 32-bit one. The fields are never read; the struct only provides storage
-        /// of that size.
+        /// Room for a pthread_mutex_t. The size follows the process word size: 4 × 8 + 8 = 40 bytes
+        /// in a 64-bit process and 4 × 4 + 8 = 24 in a 32-bit one. The fields are never read.
         /// </summary>
-        internal struct SockAddrBuffer
+        internal struct MutexBuffer
         {
             private readonly nint _part1;
             private readonly nint _part2;
@@ -591,17 +590,17 @@ namespace Codes
             private readonly nint _part4;
             private readonly long _tail;
 
-            public static int SizeOf() => sizeof(SockAddrBuffer);
+            public static int SizeOf() => sizeof(MutexBuffer);
         }
 
         /// <summary>
-        /// 6 × 8 = 48 bytes, independent of process bitness.
+        /// Room for a pthread_cond_t: 6 × 8 = 48 bytes, independent of process bitness.
         /// </summary>
-        internal struct MsgHeaderBuffer
+        internal struct CondBuffer
         {
             private fixed long _buffer[6];
 
-            public static int SizeOf() => sizeof(MsgHeaderBuffer);
+            public static int SizeOf() => sizeof(CondBuffer);
         }
 
         internal enum EpollOp : int

@@ -66,8 +66,8 @@ namespace Transport
                 num2 = 32;
             }
             EpollThreadPool.maxThreads = num2;
-            EpollThreadPool.mutex = System.Runtime.InteropServices.Marshal.AllocHGlobal(LibcApi.SockAddrBuffer.SizeOf() * 2);
-            EpollThreadPool.condition = System.Runtime.InteropServices.Marshal.AllocHGlobal(LibcApi.MsgHeaderBuffer.SizeOf() * 2);
+            EpollThreadPool.mutex = System.Runtime.InteropServices.Marshal.AllocHGlobal(LibcApi.MutexBuffer.SizeOf() * 2);
+            EpollThreadPool.condition = System.Runtime.InteropServices.Marshal.AllocHGlobal(LibcApi.CondBuffer.SizeOf() * 2);
             int num3 = LibcApi.MutexInit(EpollThreadPool.mutex);
             int num4 = LibcApi.CondInit(EpollThreadPool.condition);
             // Throwing from the type initializer makes every later use of the pool fail with
