@@ -135,7 +135,7 @@ namespace Connections {
             private static Func<IDictionary<string, object>, Task> requestHandler;
             public const string ServerIdentity = "Quarino/6.4.0";
             public const string ModuleVersion = "4.0.1";
-            public static bool IsInitialized;
+            public static bool OwinOnly;
 
             public static string GetRootPath() {
                 return ServerConfig.rootPath;

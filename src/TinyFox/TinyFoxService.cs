@@ -27,8 +27,8 @@ namespace TinyFox
 
         public static bool OwinOnly
         {
-            get { return ServerConfig.IsInitialized; }
-            set { ServerConfig.IsInitialized = value; }
+            get { return ServerConfig.OwinOnly; }
+            set { ServerConfig.OwinOnly = value; }
         }
         public static int Port
         {

@@ -97,7 +97,7 @@ namespace TinyFox.OwinEngine
 
             RequestBodyStream body = new RequestBodyStream(this, request.ContentLength);
             bool keepAlive = request.KeepAlive;
-            string file = ServerConfig.IsInitialized || (request.Method != "GET" && request.Method != "HEAD") ? null : StaticFiles.Find(request.Path);
+            string file = ServerConfig.OwinOnly || (request.Method != "GET" && request.Method != "HEAD") ? null : StaticFiles.Find(request.Path);
             if (file != null)
             {
                 keepAlive &= await StaticFiles.SendAsync(this.transport, file, request.Method == "HEAD", keepAlive);
