@@ -16,7 +16,7 @@ namespace Connections {
         private readonly Queue<FrameReader.Frame> frames = new Queue<FrameReader.Frame>();
         private byte[] pending;
         private int pendingLength;
-        private bool pingReceived;
+        private bool invalidFrame;
         private bool oversized;
 
         public FrameReader.Frame DequeueFrame() {
@@ -31,12 +31,12 @@ namespace Connections {
             }
         }
 
-        public bool IsPingReceived() {
-            return this.pingReceived;
+        public bool IsInvalidFrame() {
+            return this.invalidFrame;
         }
 
-        private void SetPingReceived(bool value) {
-            this.pingReceived = value;
+        private void SetInvalidFrame(bool value) {
+            this.invalidFrame = value;
         }
 
         public bool IsOversized() {
@@ -84,7 +84,7 @@ namespace Connections {
                     Console.WriteLine("WebSocket: First byte illegal. Byte:{0}", (object)highNibble);
                     Console.WriteLine("bytes count:{0}, offset:{1}, first 4byte value:{2}", (object)count, (object)offset, (object)highNibble);
                     this.ReleasePending();
-                    this.SetPingReceived(true);
+                    this.SetInvalidFrame(true);
                 } else {
                     bool isFinal = highNibble == 8;
                     int opcode = (int)buffer[index] & 15;
@@ -350,7 +350,7 @@ namespace Connections {
         private Task<Tuple<int, bool, int>> ReceiveAsync(ArraySegment<byte> buffer, CancellationToken cancellationToken) {
             TaskCompletionSource<Tuple<int, bool, int>> completionSource =
                 new TaskCompletionSource<Tuple<int, bool, int>>();
-            if (this.closed || this.reader.IsPingReceived()) {
+            if (this.closed || this.reader.IsInvalidFrame()) {
                 completionSource.SetException(new Exception("Web Socket Is Closed."));
                 return completionSource.Task;
             }
@@ -403,7 +403,7 @@ namespace Connections {
         }
 
         private void ProcessFrame(WebSocketConnection.ReadRequest request, FrameReader.Frame frame) {
-            if (frame == null && !this.reader.IsOversized() && !this.reader.IsPingReceived()) {
+            if (frame == null && !this.reader.IsOversized() && !this.reader.IsInvalidFrame()) {
                 try {
                     this.input.BeginRead(this.readBuffer, 0, this.readBuffer.Length, new AsyncCallback(this.OnReadCompleted), (object)request);
                     return;
@@ -414,7 +414,7 @@ namespace Connections {
                 }
             }
 
-            if (this.reader.IsPingReceived() || this.reader.IsOversized()) {
+            if (this.reader.IsInvalidFrame() || this.reader.IsOversized()) {
                 if (this.reader.IsOversized())
                     this.Close(1009, (string)null, CancellationToken.None);
                 else
