@@ -73,13 +73,13 @@ namespace Transport
 						break;
 					}
 					ResultCode code = LibcApi.GetLastError();
-					if (ResultCode.Code4 == code || code == 0)
+					if (ResultCode.EINTR == code || code == 0)
 					{
 						Thread.Sleep(1);
 					}
 					else
 					{
-						if (ResultCode.Code9 == code)
+						if (ResultCode.EBADF == code)
 						{
 							break;
 						}
@@ -175,11 +175,11 @@ namespace Transport
 					return true;
 				}
 				ResultCode code = LibcApi.GetLastError();
-				if (ResultCode.Code4 == code || ResultCode.Code11 == code)
+				if (ResultCode.EINTR == code || ResultCode.EAGAIN == code)
 				{
 					continue;
 				}
-				if (ResultCode.Code2 != code && code != 0)
+				if (ResultCode.ENOENT != code && code != 0)
 				{
 					break;
 				}
@@ -190,7 +190,7 @@ namespace Transport
 						return true;
 					}
 					code = LibcApi.GetLastError();
-					if (ResultCode.Code4 != code && ResultCode.Code11 != code)
+					if (ResultCode.EINTR != code && ResultCode.EAGAIN != code)
 					{
 						break;
 					}

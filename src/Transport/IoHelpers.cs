@@ -140,8 +140,8 @@ namespace Transport
                     var errno = LibcApi.GetLastError();
                     // On either of these codes the wait is re-armed for the same buffer range
                     // instead of failing.
-                    if (errno == ResultCode.Code4
-                        || errno == ResultCode.Code11
+                    if (errno == ResultCode.EINTR
+                        || errno == ResultCode.EAGAIN
                     )
                     {
                         Start();
@@ -201,8 +201,8 @@ namespace Transport
                 if (bytesSent == -1)
                 {
                     var errno = LibcApi.GetLastError();
-                    if (errno == ResultCode.Code4
-                        || errno == ResultCode.Code11
+                    if (errno == ResultCode.EINTR
+                        || errno == ResultCode.EAGAIN
                     )
                     {
                         Start();
@@ -262,8 +262,8 @@ namespace Transport
                 if (bytesSent == -1)
                 {
                     var errno = LibcApi.GetLastError();
-                    if (errno == ResultCode.Code4
-                        || errno == ResultCode.Code11
+                    if (errno == ResultCode.EINTR
+                        || errno == ResultCode.EAGAIN
                     )
                     {
                         // 继续监听写入是否处在可用状态

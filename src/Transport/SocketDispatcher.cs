@@ -6,7 +6,7 @@ using Codes;
 namespace Transport
 {
     /// <summary>
-    /// Closes sockets off the caller's thread, retrying closes that fail with Code4.
+    /// Closes sockets off the caller's thread, retrying closes that fail with EINTR.
     /// </summary>
     internal static class SocketDispatcher
     {
@@ -83,8 +83,8 @@ namespace Transport
                     return;
                 }
             }
-            // An inline close that fails with Code4 is queued for retry.
-            if (LibcApi.Close(fd) == -1 && LibcApi.GetLastError() == ResultCode.Code4)
+            // An inline close that fails with EINTR is queued for retry.
+            if (LibcApi.Close(fd) == -1 && LibcApi.GetLastError() == ResultCode.EINTR)
             {
                 lock (SocketDispatcher.syncRoot)
                 {
@@ -134,8 +134,8 @@ namespace Transport
                 {
                     foreach (int current in list)
                     {
-                        // A close failing with Code4 is re-queued for the next pass.
-                        if (LibcApi.Close(current) == -1 && LibcApi.GetLastError() == ResultCode.Code4)
+                        // A close failing with EINTR is re-queued for the next pass.
+                        if (LibcApi.Close(current) == -1 && LibcApi.GetLastError() == ResultCode.EINTR)
                         {
                             lock (SocketDispatcher.syncRoot)
                             {

@@ -81,18 +81,18 @@ namespace Transport
                 int client = LibcApi.Accept(this.listenSocket, &peer, &length);
                 if (client < 0)
                 {
-                    // Code11 and Code4 retry at once and Code24 retries after 50 ms. Any other
+                    // EAGAIN and EINTR retry at once and EMFILE retries after 50 ms. Any other
                     // error ends the loop, and no further connections are accepted.
                     switch (LibcApi.GetLastError())
                     {
-                    case ResultCode.Code11:
+                    case ResultCode.EAGAIN:
                         continue;
-                    case ResultCode.Code4:
+                    case ResultCode.EINTR:
                         continue;
-                    case ResultCode.Code24:
+                    case ResultCode.EMFILE:
                         Thread.Sleep(50);
                         continue;
-                    case ResultCode.Code22:
+                    case ResultCode.EINVAL:
                         return;
                     default:
                         return;
@@ -100,11 +100,11 @@ namespace Transport
                 }
                 try
                 {
-                    // The call is repeated while it fails with Code4.
+                    // The call is repeated while it fails with EINTR.
                     do
                     {
                     }
-                    while (LibcApi.SetNonBlocking(client, true) == -1 && LibcApi.GetLastError() == ResultCode.Code4);
+                    while (LibcApi.SetNonBlocking(client, true) == -1 && LibcApi.GetLastError() == ResultCode.EINTR);
                     if (LibcApi.SetNoDelay(client, true) == -1)
                     {
                         // A NoDelay failure is only logged; the connection is still used.
