@@ -275,7 +275,7 @@ namespace Connections {
             // context is the OverlappedEx of the connection. The registry id stored in it is how
             // the completion finds this operation again.
             NativeIo.OverlappedEx* overlapped = (NativeIo.OverlappedEx*)(System.IntPtr)context;
-            (*overlapped).OperationId = ConnectionRegistry.Register(operation);
+            (*overlapped).OperationId = OperationRegistry.Register(operation);
             (*overlapped).Overlapped.Pointer = null; (*overlapped).Overlapped.InternalHigh = System.IntPtr.Zero;
             (*overlapped).Operation = NativeIo.Operation.TransmitFile;
             (*overlapped).State.Pending = pending;
@@ -293,7 +293,7 @@ namespace Connections {
                 // the waiter is completed with -1, so its continuation never sees a pinned buffer
                 // or a live socket.
                 if (handle.IsAllocated) handle.Free();
-                ConnectionRegistry.Release((*overlapped).OperationId);
+                OperationRegistry.Release((*overlapped).OperationId);
                 ReleaseConnection(context);
                 completion.SetResult(-1);
             }
@@ -329,13 +329,13 @@ namespace Connections {
                 Handle = System.Runtime.InteropServices.GCHandle.Alloc(buffer, System.Runtime.InteropServices.GCHandleType.Pinned),
                 completion = completion
             };
-            (*overlapped).OperationId = ConnectionRegistry.Register(operation);
+            (*overlapped).OperationId = OperationRegistry.Register(operation);
             if (0 != WinSock.Receive((*overlapped).Socket, operation.Handle.AddrOfPinnedObject() + offset, count, (System.IntPtr)overlapped)) {
                 WinSock.WsaError error = (WinSock.WsaError)WinSock.GetLastError();
                 if (WinSock.WsaError.IoPending == error || 0 == (int)error) {
                     return;
                 }
-                ConnectionRegistry.Release((*overlapped).OperationId);
+                OperationRegistry.Release((*overlapped).OperationId);
                 operation.Handle.Free();
                 ConnectionPool.ReturnHandle(overlapped);
                 completion.SetResult(-1);
@@ -354,7 +354,7 @@ namespace Connections {
             };
             (*overlapped).Overlapped = default(NativeIo.Overlapped);
             (*overlapped).Operation = NativeIo.Operation.Send;
-            (*overlapped).OperationId = ConnectionRegistry.Register(operation);
+            (*overlapped).OperationId = OperationRegistry.Register(operation);
             if (0 != WinSock.Send((*overlapped).Socket, operation.Handle.AddrOfPinnedObject() + offset, count, context)) {
                 WinSock.WsaError error = (WinSock.WsaError)WinSock.GetLastError();
                 if (WinSock.WsaError.IoPending == error || 0 == (int)error) {
@@ -489,7 +489,7 @@ namespace Connections {
                     }
                 case NativeIo.Operation.Close: {
                         if ((*overlapped).Socket != System.IntPtr.Zero) {
-                            PendingOperation operation; ConnectionRegistry.TryTake((*overlapped).OperationId, out operation);
+                            PendingOperation operation; OperationRegistry.TryTake((*overlapped).OperationId, out operation);
                             (*overlapped).OperationId = -1;
                             if (null != operation && operation.Handle.IsAllocated) { operation.Handle.Free(); }
                             // A waiter still registered on a closing socket gets -1 so its
@@ -505,7 +505,7 @@ namespace Connections {
             NativeIo.OverlappedEx* overlapped = (NativeIo.OverlappedEx*)(System.IntPtr)context;
             System.Threading.Tasks.TaskCompletionSource<int> completion = null;
             if ((System.IntPtr)overlapped != System.IntPtr.Zero) {
-                PendingOperation operation; ConnectionRegistry.TryTake((*overlapped).OperationId, out operation);
+                PendingOperation operation; OperationRegistry.TryTake((*overlapped).OperationId, out operation);
                 if (null != operation) {
                     // A file transmit without a header buffer has no pin to free.
                     if (operation.Handle.IsAllocated) operation.Handle.Free();
@@ -559,7 +559,7 @@ namespace Connections {
         }
         static unsafe void OnReceiveCompleted(int bytes, NativeIo.OverlappedEx* overlapped) {
             PendingOperation operation;
-            ConnectionRegistry.TryTake((*overlapped).OperationId, out operation);
+            OperationRegistry.TryTake((*overlapped).OperationId, out operation);
             if (null == operation) { System.Console.WriteLine("****错误：WinTcpEngine: 一次读取事件完成，但是任务对象为空，该连接将被连接。"); System.Console.WriteLine("          接收数据大小：{0}bytes，Socket句柄：0x{1}", bytes, ((System.IntPtr)(*overlapped).Socket).ToInt64().ToString("X8")); ReleaseConnection((System.IntPtr)overlapped); return; }
             operation.Handle.Free();
             // A zero-byte receive means the peer closed the connection.
@@ -573,7 +573,7 @@ namespace Connections {
         }
         static unsafe void OnSendCompleted(int bytes, NativeIo.OverlappedEx* overlapped) {
             PendingOperation operation;
-            ConnectionRegistry.TryTake((*overlapped).OperationId, out operation); (*overlapped).OperationId = -1;
+            OperationRegistry.TryTake((*overlapped).OperationId, out operation); (*overlapped).OperationId = -1;
             if (null == operation) {
                 ReleaseConnection((System.IntPtr)overlapped);
                 System.Console.WriteLine("**** IOCP: TcpEngine: 一次发送操作已经完成，但 任务对象 为空");
@@ -591,7 +591,7 @@ namespace Connections {
 
         static unsafe void OnTransmitCompleted(int bytes, NativeIo.OverlappedEx* overlapped) {
             PendingOperation operation;
-            ConnectionRegistry.TryTake((*overlapped).OperationId, out operation);
+            OperationRegistry.TryTake((*overlapped).OperationId, out operation);
             if (null == operation) { System.Console.WriteLine("* IOCP: TcpEngine: 一次SendFile发送操作已经完成，但GCHandle对象为空"); return; }
             if (operation.Handle.IsAllocated) { operation.Handle.Free(); }
             (*overlapped).State.Pending = 0;
@@ -611,7 +611,7 @@ namespace Connections {
                 return;
             }
             PendingOperation operation;// 释放资源
-            if (ConnectionRegistry.TryTake((*overlapped).OperationId, out operation) && null != operation && null != operation && operation.Handle.IsAllocated) {
+            if (OperationRegistry.TryTake((*overlapped).OperationId, out operation) && null != operation && null != operation && operation.Handle.IsAllocated) {
                 operation.Handle.Free();
             }
             // The socket handle is read before ReturnHandle because the structure goes back to the

@@ -7,7 +7,7 @@ namespace Connections
     /// Maps integer ids to pending operations so callers can hand an id around and later claim or
     /// drop the operation.
     /// </summary>
-    internal static class ConnectionRegistry
+    internal static class OperationRegistry
     {
         private static ConcurrentDictionary<int, IocpEngine.PendingOperation> operations = new ConcurrentDictionary<int, IocpEngine.PendingOperation>();
 
