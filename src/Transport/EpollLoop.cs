@@ -59,16 +59,16 @@ namespace Transport
 
 		private unsafe static void RunLoop(object loopIndex)
 		{
-			bool flag = (int)loopIndex == 1;
-			LibcApi.EpollEvent* ptr = stackalloc LibcApi.EpollEvent[256];
-			int num = (flag ? writeEpoll : readEpoll);
-			Action<int, IoResult> complete = (flag ? new Action<int, IoResult>(CompleteWrite) : new Action<int, IoResult>(CompleteRead));
-			while (num != 0)
+			bool isWriteLoop = (int)loopIndex == 1;
+			LibcApi.EpollEvent* events = stackalloc LibcApi.EpollEvent[256];
+			int epoll = (isWriteLoop ? writeEpoll : readEpoll);
+			Action<int, IoResult> complete = (isWriteLoop ? new Action<int, IoResult>(CompleteWrite) : new Action<int, IoResult>(CompleteRead));
+			while (epoll != 0)
 			{
-				int count = LibcApi.EpollWait(num, ptr, 256, -1);
+				int count = LibcApi.EpollWait(epoll, events, 256, -1);
 				if (count == -1)
 				{
-					if (num == 0)
+					if (epoll == 0)
 					{
 						break;
 					}
@@ -94,8 +94,8 @@ namespace Transport
 					}
 					for (int i = 0; i < count; i++)
 					{
-						LibcApi.EpollEvents flags = ptr[i].Events;
-						int fd = ptr[i].Data.Fd;
+						LibcApi.EpollEvents flags = events[i].Events;
+						int fd = events[i].Data.Fd;
 						switch (flags)
 						{
 						case LibcApi.EpollEvents.In:
@@ -144,12 +144,11 @@ namespace Transport
 				}
 				array[slot] = val;
 			}
-			LibcApi.EpollEvent value = default(LibcApi.EpollEvent);
-			value.Data.Fd = slot;
-			LibcApi.EpollEvent value2 = value;
+			LibcApi.EpollEvent ev = default(LibcApi.EpollEvent);
+			ev.Data.Fd = slot;
 			if (kind == IoResult.Readable)
 			{
-				value2.Events = ReadEvents;
+				ev.Events = ReadEvents;
 			}
 			else
 			{
@@ -164,13 +163,13 @@ namespace Transport
 					}
 					return false;
 				}
-				value2.Events = WriteEvents;
+				ev.Events = WriteEvents;
 			}
 			val.timer = TimeoutScheduler.Schedule(val.Run, 30);
 			Interlocked.Increment(ref pendingCount);
 			while (true)
 			{
-				if (LibcApi.EpollControl(epoll, LibcApi.EpollOp.Modify, slot, &value2) == 0)
+				if (LibcApi.EpollControl(epoll, LibcApi.EpollOp.Modify, slot, &ev) == 0)
 				{
 					return true;
 				}
@@ -185,7 +184,7 @@ namespace Transport
 				}
 				while (true)
 				{
-					if (LibcApi.EpollControl(epoll, LibcApi.EpollOp.Add, slot, &value2) == 0)
+					if (LibcApi.EpollControl(epoll, LibcApi.EpollOp.Add, slot, &ev) == 0)
 					{
 						return true;
 					}

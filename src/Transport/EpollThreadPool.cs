@@ -48,31 +48,31 @@ namespace Transport
             EpollThreadPool.lockWaitStart = 0L;
             // minThreads is ProcessorCount + 1 clamped to [2, 6]; 1 core gives 2 and 8 cores give
             // 6.
-            int num = Environment.ProcessorCount + 1;
-            EpollThreadPool.minThreads = ((num > 2) ? num : 2);
+            int minimum = Environment.ProcessorCount + 1;
+            EpollThreadPool.minThreads = ((minimum > 2) ? minimum : 2);
             if (EpollThreadPool.minThreads > 6)
             {
                 EpollThreadPool.minThreads = 6;
             }
             // maxThreads is 2 × ProcessorCount + 2 clamped to [4, 32]; 1 core gives 4, 4 cores
             // give 10 and 16 cores give 32.
-            int num2 = Environment.ProcessorCount * 2 + 2;
-            if (num2 < 4)
+            int maximum = Environment.ProcessorCount * 2 + 2;
+            if (maximum < 4)
             {
-                num2 = 4;
+                maximum = 4;
             }
-            if (num2 > 32)
+            if (maximum > 32)
             {
-                num2 = 32;
+                maximum = 32;
             }
-            EpollThreadPool.maxThreads = num2;
+            EpollThreadPool.maxThreads = maximum;
             EpollThreadPool.mutex = System.Runtime.InteropServices.Marshal.AllocHGlobal(LibcApi.MutexBuffer.SizeOf() * 2);
             EpollThreadPool.condition = System.Runtime.InteropServices.Marshal.AllocHGlobal(LibcApi.CondBuffer.SizeOf() * 2);
-            int num3 = LibcApi.MutexInit(EpollThreadPool.mutex);
-            int num4 = LibcApi.CondInit(EpollThreadPool.condition);
+            int mutexResult = LibcApi.MutexInit(EpollThreadPool.mutex);
+            int conditionResult = LibcApi.CondInit(EpollThreadPool.condition);
             // Throwing from the type initializer makes every later use of the pool fail with
             // TypeInitializationException.
-            if (num3 != 0 || num4 != 0)
+            if (mutexResult != 0 || conditionResult != 0)
             {
                 throw new Exception("Initial EpollThreadPool Error.");
             }
@@ -107,8 +107,8 @@ namespace Transport
         /// </summary>
         internal static bool IsStalled()
         {
-            long num = Interlocked.Read(ref EpollThreadPool.lockWaitStart);
-            if (num > 0L && TickClock.GetTicks() - num > 50000L)
+            long waitStart = Interlocked.Read(ref EpollThreadPool.lockWaitStart);
+            if (waitStart > 0L && TickClock.GetTicks() - waitStart > 50000L)
             {
                 return true;
             }
@@ -143,9 +143,9 @@ namespace Transport
             // Set only when zero, so the earliest waiting producer's start time is kept for
             // IsStalled.
             Interlocked.CompareExchange(ref EpollThreadPool.lockWaitStart, TickClock.GetTicks(), 0L);
-            int num = LibcApi.MutexLock(EpollThreadPool.mutex);
+            int lockResult = LibcApi.MutexLock(EpollThreadPool.mutex);
             Interlocked.Exchange(ref EpollThreadPool.lockWaitStart, 0L);
-            if (num != 0)
+            if (lockResult != 0)
             {
                 // If the lock cannot be taken, the item is dropped.
                 return;
@@ -159,20 +159,20 @@ namespace Transport
                 // A thread is added only when no worker is idle and the pool is below maxThreads.
                 if (Interlocked.CompareExchange(ref EpollThreadPool.idleCount, 0, -1) <= 0)
                 {
-                    int num2 = Interlocked.CompareExchange(ref EpollThreadPool.threadCount, 0, -1);
-                    if (num2 < EpollThreadPool.maxThreads)
+                    int threads = Interlocked.CompareExchange(ref EpollThreadPool.threadCount, 0, -1);
+                    if (threads < EpollThreadPool.maxThreads)
                     {
-                        long num3 = EpollThreadPool.CurrentTime;
+                        long now = EpollThreadPool.CurrentTime;
                         // Spawns are spaced at least 400 ticks apart, except while 2 or fewer
                         // threads exist.
-                        if (num3 - EpollThreadPool.lastSpawnTime >= 400L || num2 <= 2)
+                        if (now - EpollThreadPool.lastSpawnTime >= 400L || threads <= 2)
                         {
                             new Thread(new ThreadStart(EpollThreadPool.WorkerLoop))
                             {
                                 IsBackground = true,
                                 Priority = ThreadPriority.AboveNormal
                             }.Start();
-                            EpollThreadPool.lastSpawnTime = num3;
+                            EpollThreadPool.lastSpawnTime = now;
                             Interlocked.Increment(ref EpollThreadPool.threadCount);
                         }
                     }
@@ -211,8 +211,8 @@ namespace Transport
         {
             while (!EpollThreadPool.stopped)
             {
-                int num = LibcApi.MutexLock(EpollThreadPool.mutex);
-                if (num != 0)
+                int lockResult = LibcApi.MutexLock(EpollThreadPool.mutex);
+                if (lockResult != 0)
                 {
                     // A lock failure ends this worker.
                     break;
