@@ -39,9 +39,9 @@ namespace TinyFox.Tests
             try
             {
                 LibcApi.SetNonBlocking(socket, true);
-                Assert.Equal(2048, LibcApi.Fcntl(socket, 3, 0) & 2048);
+                Assert.Equal(2048, LibcApi.Fcntl(socket, (int)LibcApi.FcntlCommand.F_GETFL, 0) & 2048);
                 LibcApi.SetNonBlocking(socket, false);
-                Assert.Equal(0, LibcApi.Fcntl(socket, 3, 0) & 2048);
+                Assert.Equal(0, LibcApi.Fcntl(socket, (int)LibcApi.FcntlCommand.F_GETFL, 0) & 2048);
             }
             finally
             {

@@ -291,14 +291,14 @@ namespace Codes
         public static int Fcntl(int socket, int command, long flags) => _libc__fcntl(socket, command, flags);
         public static int SetNonBlocking(int socket, bool value)
         {
-            var status = _libc__fcntl(socket, 3, 0);
+            var status = _libc__fcntl(socket, (int)FcntlCommand.F_GETFL, 0);
             if (value)
             {
-                return _libc__fcntl(socket, 4, status | 2048);
+                return _libc__fcntl(socket, (int)FcntlCommand.F_SETFL, status | 2048);
             }
             else
             {
-                return _libc__fcntl(socket, 4, status & ~2048);
+                return _libc__fcntl(socket, (int)FcntlCommand.F_SETFL, status & ~2048);
             }
         }
 
@@ -629,24 +629,24 @@ namespace Codes
             public nint Nanoseconds;
         }
 
-        public enum SysFlags : int
+        public enum FcntlCommand : int
         {
-            None = 0,
-            Option1 = 1,
-            Option2 = 2,
-            Option3 = 3,
-            Option4 = 4,
-            Option12 = 12,
-            Option13 = 13,
-            Option14 = 14,
-            Option8 = 8,
-            Option9 = 9,
-            Option10 = 10,
-            Option11 = 11,
-            Option48 = 48,
-            Option1024 = 1024,
-            Option1025 = 1025,
-            Option1026 = 1026,
+            F_DUPFD = 0,
+            F_GETFD = 1,
+            F_SETFD = 2,
+            F_GETFL = 3,
+            F_SETFL = 4,
+            F_GETLK64 = 12,
+            F_SETLK64 = 13,
+            F_SETLKW64 = 14,
+            F_SETOWN = 8,
+            F_GETOWN = 9,
+            F_SETSIG = 10,
+            F_GETSIG = 11,
+            F_NOCACHE = 48,
+            F_SETLEASE = 1024,
+            F_GETLEASE = 1025,
+            F_NOTIFY = 1026,
         }
 
         /// <summary>
