@@ -248,7 +248,7 @@ namespace Connections {
         }
         internal static unsafe void PostSend(System.IntPtr context,
             byte[] buffer, int offset, uint length,
-            System.IntPtr file, int pending, uint bytesToWrite,
+            System.IntPtr file, int fileOffset, uint bytesToWrite,
             System.Threading.Tasks.TaskCompletionSource<int> completion) {
             PendingOperation operation = new PendingOperation {
                 completion = completion
@@ -278,7 +278,7 @@ namespace Connections {
             (*overlapped).OperationId = OperationRegistry.Register(operation);
             (*overlapped).Overlapped.Pointer = null; (*overlapped).Overlapped.InternalHigh = System.IntPtr.Zero;
             (*overlapped).Operation = NativeIo.Operation.TransmitFile;
-            (*overlapped).State.Pending = pending;
+            (*overlapped).State.FileOffset = fileOffset;
             if (!WinSock.TransmitFile((*overlapped).Socket, file, bytesToWrite, 0, context, (null == buffer) ? null : &buffers,
                 0)) {
                 WinSock.WsaError error = (WinSock.WsaError)WinSock.GetLastError();
@@ -287,7 +287,7 @@ namespace Connections {
                 if (WinSock.WsaError.IoPending == error || 0 == (int)error) {
                     return;// 操作正在后台执行
                 }
-                (*overlapped).State.Pending = 0;
+                (*overlapped).State.FileOffset = 0;
                 // The pin is freed and the operation dropped while the structure is still the
                 // connection's; ReleaseConnection then returns it to the pool. Both happen before
                 // the waiter is completed with -1, so its continuation never sees a pinned buffer
@@ -594,7 +594,7 @@ namespace Connections {
             OperationRegistry.TryTake((*overlapped).OperationId, out operation);
             if (null == operation) { System.Console.WriteLine("* IOCP: TcpEngine: 一次SendFile发送操作已经完成，但GCHandle对象为空"); return; }
             if (operation.Handle.IsAllocated) { operation.Handle.Free(); }
-            (*overlapped).State.Pending = 0;
+            (*overlapped).State.FileOffset = 0;
             if (bytes <= 0) {
                 ReleaseConnection((System.IntPtr)overlapped);
                 bytes = -1;

@@ -63,7 +63,7 @@ namespace NativePlatform
         [StructLayout(LayoutKind.Sequential)]
         internal struct TransferState
         {
-            public int Pending;
+            public int FileOffset;
         }
 
         /// <summary>
