@@ -42,13 +42,13 @@ namespace Transport
                 throw new ArgumentException("sockfd is null.");
             }
             this.socketFd = fd;
-            IPEndPoint IPEndPoint = LibcApi.GetLocalAddress(fd);
-            this.Host = IPEndPoint.Address.ToString();
+            IPEndPoint local = LibcApi.GetLocalAddress(fd);
+            this.Host = local.Address.ToString();
             // Timeout holds the local port number.
-            this.Timeout = IPEndPoint.Port;
-            IPEndPoint IPEndPoint2 = LibcApi.GetPeerAddress(fd);
-            this.Address = IPEndPoint2.Address.ToString();
-            this.Port = IPEndPoint2.Port;
+            this.Timeout = local.Port;
+            IPEndPoint peer = LibcApi.GetPeerAddress(fd);
+            this.Address = peer.Address.ToString();
+            this.Port = peer.Port;
             this.IsOpen = true;
         }
 
