@@ -85,8 +85,7 @@ namespace TinyFox.OwinEngine
             get
             {
                 // This is a live view of the underlying keys.
-                Dictionary<string, string[]>.KeyCollection keys = headers.Keys;
-                return keys;
+                return headers.Keys;
             }
         }
 
@@ -95,13 +94,12 @@ namespace TinyFox.OwinEngine
             get
             {
                 // Each entry is a shallow copy of its header's values, as the indexer gives it.
-                List<string[]> result = headers.Values.ToList<string[]>();
+                List<string[]> result = headers.Values.ToList();
                 for (int index = 0; index < result.Count; ++index)
                 {
-                    string[] strArray = result[index];
-                    result[index] = HeaderDictionary.CopyValues(strArray);
+                    result[index] = HeaderDictionary.CopyValues(result[index]);
                 }
-                return (ICollection<string[]>)result;
+                return result;
             }
         }
 

@@ -311,14 +311,13 @@ namespace App.Ssl.Interop
 			}
 			if (hostNames != null)
 			{
-				string[] array = hostNames;
-				foreach (string text2 in array)
+				foreach (string hostName in hostNames)
 				{
-					if (string.IsNullOrEmpty(text2))
+					if (string.IsNullOrEmpty(hostName))
 					{
 						continue;
 					}
-					if (text2 == "*")
+					if (hostName == "*")
 					{
 						defaultContext = context;
 					}
@@ -326,9 +325,9 @@ namespace App.Ssl.Interop
 					{
 						defaultContext = context;
 					}
-					if (!hostContexts.ContainsKey(text2))
+					if (!hostContexts.ContainsKey(hostName))
 					{
-						hostContexts[text2] = context;
+						hostContexts[hostName] = context;
 					}
 				}
 			}
