@@ -650,8 +650,6 @@ namespace App.Ssl.Interop
 
 		private delegate int SetCtxFlagFn(IntPtr p0);
 
-		private delegate int ReadSslFn(IntPtr p0);
-
 		private delegate int ReadRawFn(IntPtr p0, IntPtr p1, int p2);
 
 		private delegate ulong GetErrorCodeFn();
@@ -735,8 +733,6 @@ namespace App.Ssl.Interop
 		private delegate int ShutdownContextFn(IntPtr p0);
 
 		private delegate int ContextCtrlFn(IntPtr p0);
-
-		private delegate void DataCopyFn(IntPtr p0);
 
 		private delegate int WriteRawFn(IntPtr p0, IntPtr p1, int p2);
 	}
